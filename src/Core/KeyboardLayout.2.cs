@@ -1,0 +1,8 @@
+namespace OsmanlicaKlavye.Core
+{
+    public enum KeyboardLayout
+    {
+        Q,
+        F,
+    }
+}

@@ -1,0 +1,4 @@
+namespace OsmanlicaKlavye
+{
+    public interface IRebuildable { void Rebuild(); }
+}

@@ -1,0 +1,4 @@
+namespace OsmanlicaKlavye.Ui
+{
+    public enum AppAppearance { System, Light, Dark }
+}

@@ -1,0 +1,4 @@
+namespace OsmanlicaKlavye.Ui
+{
+    public enum Ease { InOut, Out, In, Linear }
+}

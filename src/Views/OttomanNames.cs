@@ -1,0 +1,19 @@
+namespace OsmanlicaKlavye.Views
+{
+    public enum Page { Overview, Training, Practice, Keys, Writing, Settings }
+
+    /// <summary>
+    /// Duz and Arabi have the same values as in OttomanFontFamily. System has no counterpart there.
+    /// </summary>
+    public enum WritingFont { Duz = 0, Arabi = 1, System = 2 }
+
+    /// <summary>Names written in the Ottoman alphabet.</summary>
+    public static class OttomanName
+    {
+        /// <summary>"Osmanlıca" in the Ottoman alphabet.</summary>
+        public const string Short = "عثمانلیجه";
+
+        /// <summary>Full name.</summary>
+        public const string Full = "عثمانلیجه قلاويه";
+    }
+}
