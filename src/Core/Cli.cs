@@ -27,8 +27,8 @@ public static class Cli
             {
                 case "install":
                 {
-                    // Only "f" selects Td; any other or missing argument installs Standard.
-                    var layout = args.Length > 2 && args[2] == "f" ? KeyboardLayout.Td : KeyboardLayout.Standard;
+                    // Only "f" selects F; any other or missing argument installs Q.
+                    var layout = args.Length > 2 && args[2] == "f" ? KeyboardLayout.F : KeyboardLayout.Q;
                     KeyboardLayout? replaced = KeyboardLayoutInfo.All
                         .Where(l => l != layout && KeyboardInstaller.Klid(l) != null)
                         .Select(l => (KeyboardLayout?)l).FirstOrDefault();

@@ -41,6 +41,7 @@ internal static class Native
     /// <summary>
     /// Flag for LoadKeyboardLayoutW and ActivateKeyboardLayout.
     /// </summary>
+    public const uint KLF_SUBSTITUTE_OK = 0x2;
     public const uint KLF_SETFORPROCESS = 0x100;
 
     // low-level keyboard hook

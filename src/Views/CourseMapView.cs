@@ -2,7 +2,6 @@ using Microsoft.UI;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
-using OsmanlicaKlavye.Common;
 using OsmanlicaKlavye.Keyboard;
 using OsmanlicaKlavye.Training;
 using OsmanlicaKlavye.Ui;

@@ -11,15 +11,6 @@ namespace OsmanlicaKlavye.Views
 {
     // ---- Yazı türü tercihi --------------------------------------------------
 
-    // Her belge için seçilebilir yazı türü. String raw değerleri dosyadaki
-    // "writingFont" anahtarıyla uyumlu olmalı — eski ayarlar bozulmasın.
-    public enum WritingFont
-    {
-        Duz,
-        Arabi,
-        System,
-    }
-
     public static class WritingFontInfo
     {
         /// <summary>

@@ -1,8 +1,0 @@
-namespace OsmanlicaKlavye.Core
-{
-    public enum KeyboardLayout
-    {
-        Q,
-        F,
-    }
-}
