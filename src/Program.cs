@@ -1,3 +1,4 @@
+using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.Windows.ApplicationModel.DynamicDependency;
 using OsmanlicaKlavye.Core;
@@ -27,7 +28,13 @@ public static class Program
         DebugArgs.Parse(args);
         Bootstrap.Initialize(WindowsAppSdkVersion);
         WinRT.ComWrappersSupport.InitializeComWrappers();
-        Application.Start(_ => new App());
+        Application.Start(_ =>
+        {
+            // Continuations after an await in the views come back on the UI thread.
+            SynchronizationContext.SetSynchronizationContext(
+                new DispatcherQueueSynchronizationContext(DispatcherQueue.GetForCurrentThread()));
+            new App();
+        });
         Bootstrap.Shutdown();
         return 0;
     }

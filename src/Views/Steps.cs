@@ -85,8 +85,8 @@ internal sealed class FontAppsCard : Grid
         }
         Children.Add(B.Box(B.VStack(12,
             B.VStack(3,
-                B.Center(B.Text("Yazı tipini welbeTra yapın", 14, B.Semibold)),
-                B.Wrap(B.Center(B.Text("Bu uygulamalarda yazı tipi listesinden welbeTra Düz ya da welbeTra Arabi'yi seçin.", 13, null, Theme.Secondary)))
+                B.Center(B.Text("Yazı tipini e-Kalem yapın", 14, B.Semibold)),
+                B.Wrap(B.Center(B.Text($"Bu uygulamalarda yazı tipi listesinden {OttomanFontFamilyInfo.Title(OttomanFontFamily.Duz)} ya da {OttomanFontFamilyInfo.Accusative(OttomanFontFamily.Arabi)} seçin.", 13, null, Theme.Secondary)))
             ),
             found.Count > 0 ? rows : null,
             B.Wrap(B.Center(B.Text("WhatsApp ve tarayıcılardaki mesaj kutularında yazı tipi seçilemez; metin sistem fontuyla görünür.", 12, null, Theme.Tertiary)))
