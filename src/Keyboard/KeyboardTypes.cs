@@ -1,5 +1,5 @@
 namespace OsmanlicaKlavye.Keyboard
 {
     public enum KeyKind { Character, Modifier, Function, Special, Arrow, Fn, ReturnISO }
-    public enum KeyTint { Guide, Hint, Correct, Wrong }
+    public enum KeyTint { Guide, Hint, Good, Wrong, Shortcut }
 }

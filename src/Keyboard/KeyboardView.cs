@@ -174,8 +174,9 @@ public sealed class KeyboardView : UI.Controls.Grid
 
     public static Windows.UI.Color TintColor(KeyTint tint) => tint switch
     {
-        KeyTint.Correct => Theme.Rgb(0.19, 0.82, 0.35),
+        KeyTint.Good => Theme.Rgb(0.19, 0.82, 0.35),
         KeyTint.Wrong => Theme.Rgb(1.0, 0.42, 0.2),
+        KeyTint.Shortcut => Theme.Rgb(1.0, 0.78, 0.2),
         _ => Theme.AccentFillColor,
     };
 }

@@ -92,7 +92,7 @@ public sealed class KeysView : Grid, IRebuildable
             "Ayarlar > Klavye > Tuş yerleşimi");
         var heading = HStack(16, VStack(4, Text("Tuşlar", 21, Semibold), Wrap(Text(
             "Bir tuşa tıklayın ya da klavyenizde basın. Shift ve AltGr'yi basılı tutunca (ya da ekrandaki tuşlarına tıklayınca) diğer karakterler görünür.",
-            14, foreground: Theme.Secondary), 0)), Top(hint));
+            14, color: Theme.Secondary), 0)), Top(hint));
         heading.ColumnDefinitions[0].Width = new GridLength(1, GridUnitType.Star);
         var keyboardBox = new Viewbox
         {
@@ -173,7 +173,7 @@ public sealed class KeysView : Grid, IRebuildable
         if (!keyboard.HasOttomanLegends)
         {
             detail.Children.Add(Label("Klavye düzeni okunamadığı için yalnızca Latin harfler gösteriliyor.",
-                "info", Theme.Secondary, 14, top: 6));
+                "info", Theme.Secondary, 14, spacing: 6));
             return;
         }
         // Shows the dashed placeholder when nothing is selected or the selected code has no
@@ -189,7 +189,7 @@ public sealed class KeysView : Grid, IRebuildable
                 RadiusY = 10
             };
             var pointer = Label("Bir tuşa tıklayın: harfin adı, hangi parmakla basılacağı ve tuşun diğer katmanlarındaki karakterler burada görünür.",
-                "pointer", Theme.Secondary, 13, top: 6);
+                "pointer", Theme.Secondary, 13, spacing: 6);
             ((TextBlock)pointer.Children[1]).TextWrapping = TextWrapping.Wrap;
             pointer.ColumnDefinitions[1].Width = new GridLength(1, GridUnitType.Star);
             detail.Children.Add(outline);
@@ -216,10 +216,10 @@ public sealed class KeysView : Grid, IRebuildable
         if (Fingers.Of(code) is { } finger)
         {
             keyLine.Add(Circle(8, Theme.Brush(Fingers.ColorOf(finger))));
-            keyLine.Add(Text(Fingers.Name(finger), 13, foreground: Theme.Secondary));
+            keyLine.Add(Text(Fingers.Name(finger), 13, color: Theme.Secondary));
         }
 
-        var layers = new List<UIElement> { Text("Bu tuşta:", 13, foreground: Theme.Secondary) };
+        var layers = new List<UIElement> { Text("Bu tuşta:", 13, color: Theme.Secondary) };
         // Lists every plain and Shift/AltGr output of this key. Layers with nothing printable are
         // left out, and Caps is never listed here.
         foreach (var (title, mod) in KeyLayers)
@@ -274,7 +274,7 @@ public sealed class KeysView : Grid, IRebuildable
             TextLineBounds = TextLineBounds.Tight
         };
         var content = HStack(5,
-            Text(done ? "Kopyalandı" : title, 12, foreground: done ? Theme.Brush(Theme.Green) : Theme.Secondary),
+            Text(done ? "Kopyalandı" : title, 12, color: done ? Theme.Brush(Theme.Green) : Theme.Secondary),
             value);
         var capsule = Capsule(content,
             done ? Theme.Brush(Theme.WithAlpha(Theme.Green, 0.14)) : Theme.Primary(0.06), 9, 3);

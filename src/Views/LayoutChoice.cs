@@ -38,8 +38,8 @@ internal sealed class LayoutChoice : Grid
                     : null),
             B.Spacer()),
             Theme.Primary(selected ? 0.07 : 0.04), 14,
-            border: selected ? Theme.Brush(Theme.AccentFillColor) : Theme.Primary(0.1),
-            thickness: selected ? 2.5 : 1,
+            stroke: selected ? Theme.Brush(Theme.AccentFillColor) : Theme.Primary(0.1),
+            strokeWidth: selected ? 2.5 : 1,
             padding: new Thickness(12));
 
         if (selected)
