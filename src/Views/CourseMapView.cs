@@ -73,7 +73,7 @@ internal sealed class CourseMapView : Grid
         lessonsHost.Show(LessonList(SelectedUnit));
         // The weak-letters card is left out entirely while there are no weak letters.
         var content = B.VStack(22, Header(), top, weak.Count > 0 ? WeakLettersCard(weak) : null,
-                               B.VStack(12, pickerSlot, lessonsHost));
+                               B.VStack(12, pickerSlot, lessonsHost), ExamCard());
         pickerSlot.Children.Clear();
         pickerSlot.Children.Add(UnitPicker());
         content.Padding = new Thickness(28);
@@ -99,7 +99,7 @@ internal sealed class CourseMapView : Grid
     {
         var chips = new List<UIElement> { B.Tip(SummaryChip("star.fill", $"{progress.TotalStars} yıldız"), "Toplam yıldız: her derste doğruluğa göre en çok 3") };
         var header = B.HStack(8, B.VStack(4, B.Text("Öğren", 21, weight: B.Semibold),
-                                             B.Text("Osmanlıca klavyeyi adım adım, Risale-i Nur'dan gerçek kelimelerle öğrenin.", 14, foreground: Theme.Secondary)),
+                                             B.Text("Osmanlıca klavyeyi adım adım, Risale-i Nur'dan gerçek kelimelerle öğrenin.", 14, color: Theme.Secondary)),
                               B.Spacer());
         var toolbar = B.HStack(8, chips.ToArray());
         toolbar.VerticalAlignment = VerticalAlignment.Top;
@@ -133,13 +133,13 @@ internal sealed class CourseMapView : Grid
         go.MinWidth = 120; go.Padding = new Thickness(16, 7, 16, 8);
 
         var body = B.HStack(16,
-            B.VStack(4, B.Text(label, 13, weight: B.Medium, foreground: Theme.Secondary),
+            B.VStack(4, B.Text(label, 13, weight: B.Medium, color: Theme.Secondary),
                         B.Ellipsis(B.Text($"{lesson.Number}. {lesson.Title}", 21, weight: B.Semibold)),
-                        unit != null ? B.Text(unit.Title, 14, foreground: Theme.Secondary) : null),
+                        unit != null ? B.Text(unit.Title, 14, color: Theme.Secondary) : null),
             B.Spacer(), LessonPreview.Make(lesson, size: 40));
         return B.Stretch(B.Box(
             B.VStack(14, body,
-                     B.VStack(5, overall, B.Text($"{progress.CompletedCount} / {Curriculum.Lessons.Count} ders tamamlandı", 12, foreground: Theme.Secondary)),
+                     B.VStack(5, overall, B.Text($"{progress.CompletedCount} / {Curriculum.Lessons.Count} ders tamamlandı", 12, color: Theme.Secondary)),
                      B.Leading(go)),
             background: Theme.Primary(0.05), radius: 16, stroke: Theme.GoldA(0.35), strokeWidth: 1, padding: new Thickness(18)));
     }
@@ -153,7 +153,7 @@ internal sealed class CourseMapView : Grid
             36, 36);
         var row = B.HStack(14, badge,
             B.VStack(2, B.Text("Zayıf harfleriniz", 14, weight: B.Semibold),
-                        B.Wrap(B.Text("Derslerde en çok hata yaptığınız harfler; bunlarla dolu kısa bir çalışma.", 13, foreground: Theme.Secondary))),
+                        B.Wrap(B.Text("Derslerde en çok hata yaptığınız harfler; bunlarla dolu kısa bir çalışma.", 13, color: Theme.Secondary))),
             B.Spacer(),
             B.HStack(6, letters.Select(l => Glyph.Make(l, Theme.Orange, 24)).ToArray()),
             B.Button("Çalış", () => open(new TrainingView.Route.Lesson(new TrainingLesson
@@ -165,6 +165,27 @@ internal sealed class CourseMapView : Grid
             }))));
         // Columns follow the child order, so column 1 is the text, which takes the spare width and
         // wraps, and column 2 is the spacer, which collapses to Auto.
+        row.ColumnDefinitions[1].Width = new GridLength(1, GridUnitType.Star);
+        row.ColumnDefinitions[2].Width = GridLength.Auto;
+        return B.Box(row, background: Theme.Primary(0.05), radius: 14, strokeWidth: 0, padding: new Thickness(14));
+    }
+
+    /// The exam at the end of the course: a whole text typed with nothing hinted, and the best result so far.
+    private Microsoft.UI.Xaml.UIElement ExamCard()
+    {
+        var badge = B.Size(B.Box(
+            B.VAlign(B.Centered(B.Icon("doc.text", 18, Theme.Gold)), VerticalAlignment.Center),
+            background: Theme.GoldA(0.14), radius: 18),
+            36, 36);
+        var detail = progress.BestExam is { } best
+            ? $"En iyi sonucunuz: {best.WordsPerMinute} kelime/dk · %{best.Accuracy}" + (best.Passed ? " · geçti" : "")
+            : $"Klavye ve ipucu olmadan bütün bir metin; geçmek için en az %{TrainingProgress.ExamResult.PassAccuracy} doğruluk.";
+        var row = B.HStack(14, badge,
+            B.VStack(2, B.Text($"Sınav · {TrainingData.Shared?.ExamData.Title}", 14, weight: B.Semibold),
+                        B.Wrap(B.Text(detail, 13, color: Theme.Secondary))),
+            B.Spacer(),
+            B.Button("Sınava Gir", () => open(new TrainingView.Route.Exam())));
+        // As in the weak-letters card: the text takes the spare width, the spacer collapses.
         row.ColumnDefinitions[1].Width = new GridLength(1, GridUnitType.Star);
         row.ColumnDefinitions[2].Width = GridLength.Auto;
         return B.Box(row, background: Theme.Primary(0.05), radius: 14, strokeWidth: 0, padding: new Thickness(14));
@@ -204,7 +225,7 @@ internal sealed class CourseMapView : Grid
             // The check appears only when every lesson has stars. A unit with no lessons also
             // meets this, since 0 equals 0.
             var statusMark = done == unit.Lessons.Count ? (UIElement)B.Icon("check", 10, Theme.Gold)
-                                                        : B.Text($"{done}/{unit.Lessons.Count}", 11, foreground: Theme.Secondary);
+                                                        : B.Text($"{done}/{unit.Lessons.Count}", 11, color: Theme.Secondary);
             var rail = new ProgressBar { Maximum = unit.Lessons.Count, Value = done, Foreground = Theme.Gold, MinHeight = 3 };
             // DownOnly lets a long title shrink to fit a narrow card but never grows a short one.
             var headingScale = new Viewbox
@@ -242,7 +263,7 @@ internal sealed class CourseMapView : Grid
     {
         var next = NextLesson;
         var parts = new List<UIElement> {
-            B.Margin(B.Text(unit.Subtitle, 13, foreground: Theme.Secondary), 14, 12, 14, 6),
+            B.Margin(B.Text(unit.Subtitle, 13, color: Theme.Secondary), 14, 12, 14, 6),
         };
         for (var i = 0; i < unit.Lessons.Count; i++)
         {
@@ -264,7 +285,7 @@ internal sealed class CourseMapView : Grid
         var statusMark = new Grid { Width = 30, Height = 30 };
         statusMark.Children.Add(new Microsoft.UI.Xaml.Shapes.Ellipse { Fill = stars > 0 ? Theme.GoldA(0.18) : Theme.Primary(0.06) });
         statusMark.Children.Add(stars > 0 ? B.VAlign(B.Centered(B.Icon("check", 12, Theme.Gold)), VerticalAlignment.Center)
-                                          : B.VAlign(B.Centered(B.Text($"{lesson.Number}", 12, B.Semibold, foreground: isNext ? Theme.Gold : Theme.Secondary)), VerticalAlignment.Center));
+                                          : B.VAlign(B.Centered(B.Text($"{lesson.Number}", 12, B.Semibold, color: isNext ? Theme.Gold : Theme.Secondary)), VerticalAlignment.Center));
 
         var titleLine = B.HStack(6, B.Text(lesson.Title, 14, weight: isNext ? B.Semibold : null),
                          isNext ? B.Capsule(B.Text("Sıradaki", 11, B.Semibold, Theme.Gold),
@@ -279,7 +300,7 @@ internal sealed class CourseMapView : Grid
         chars.Children.Add(B.Trailing(LessonPreview.Make(lesson, size: 22)));
 
         var row = B.HStack(12, statusMark,
-                           B.VStack(1, titleLine, Detail(lesson) is { } detail ? B.Ellipsis(B.Ltr(B.Text(detail, 12, foreground: Theme.Secondary))) : null),
+                           B.VStack(1, titleLine, Detail(lesson) is { } detail ? B.Ellipsis(B.Ltr(B.Text(detail, 12, color: Theme.Secondary))) : null),
                            chars, keys, B.Spacer(8), B.Icon("chevron.right", 11, Theme.Tertiary));
         // The large star weight lets the title column take nearly all spare width over any other
         // star column. The 340 cap leaves the same room in every row, so the fixed-width preview

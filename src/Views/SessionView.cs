@@ -35,10 +35,10 @@ public sealed class SessionView : Grid
     readonly Grid keyboardHost = new();
     readonly ContentControl focusSink = new() { IsTabStop = true, Width = 0, Height = 0, UseSystemFocusVisuals = false };
     Grid statsHost = new();
-    TextBlock stepLine = B.Text("", 13, Theme.Secondary);
+    TextBlock stepLine = B.Text("", 13, color: Theme.Secondary);
 
     readonly Grid wordsHost = new();               // kelime şeridi + okunuş ya da düzyazı
-    TextBlock readingLine = B.Center(B.Text(" ", 15, Theme.Secondary));
+    TextBlock readingLine = B.Center(B.Text(" ", 15, color: Theme.Secondary));
 
     /// <summary>Arayüz ölçeği için bölmenin son ölçüsü.</summary>
     Size pageSize = new(780, 700);
@@ -311,9 +311,9 @@ public sealed class SessionView : Grid
         // Cleared because the speed text exists only in the Running header; SetCompact skips it
         // while it is null.
         speedText = null;
-        var exit = B.Tip(B.Borderless(B.HStack(6, B.Icon("chevron.left", 12, Theme.Accent), B.Text("Dersler", 14, Theme.Accent)), onExit), "Ders listesine dön");
+        var exit = B.Tip(B.Borderless(B.HStack(6, B.Icon("chevron.left", 12, Theme.Accent), B.Text("Dersler", 14, color: Theme.Accent)), onExit), "Ders listesine dön");
 
-        stepLine = B.Text("", 13, Theme.Secondary);
+        stepLine = B.Text("", 13, color: Theme.Secondary);
         UpdateStepLine();
         var titles = B.VStack(2,
             B.Ellipsis(B.Text(title, 17, B.Semibold)),
@@ -386,7 +386,7 @@ public sealed class SessionView : Grid
         var children = new List<UIElement> { Chip(session.Accuracy is { } a ? $"%{a}" : "–", "doğruluk", "scope") };
         if (IsExam) children.Add(Chip($"{session.Index}/{session.Items.Count}", "kelime", "words"));
         speedText = B.Text(IsExam ? $"{session.WordsPerMinute} kelime/dk" : $"{session.StrokesPerMinute} vuruş/dk",
-            12, Theme.Secondary);
+            12, color: Theme.Secondary);
         speedText.Visibility = compact ? Visibility.Collapsed : Visibility.Visible;
         children.Add(speedText);
         statsHost.Children.Add(B.HStack(8, children.ToArray()));
@@ -398,7 +398,7 @@ public sealed class SessionView : Grid
         B.Tip(B.Capsule(B.HStack(5,
             B.Icon(icon, 12, Theme.Gold),
             B.Text(value, 14, B.Semibold),
-            label.Contains('/') ? B.Text(label, 12, Theme.Secondary) : null), Theme.Primary(0.05), 10, 6), label);
+            label.Contains('/') ? B.Text(label, 12, color: Theme.Secondary) : null), Theme.Primary(0.05), 10, 6), label);
 
     // MARK: - Görünüm
 
@@ -454,7 +454,7 @@ public sealed class SessionView : Grid
         }
         wordStrip = new WordStrip(session, Family, Scale);
         // readingLine is replaced here, and OnSessionChanged updates this newest instance.
-        readingLine = B.Center(B.Text(ShowsReading ? session.Current?.Reading ?? " " : " ", 15 * Scale, Theme.Secondary));
+        readingLine = B.Center(B.Text(ShowsReading ? session.Current?.Reading ?? " " : " ", 15 * Scale, color: Theme.Secondary));
         readingLine.Height = 20 * Scale;
         wordsHost.Children.Add(B.VStack(14, wordStrip, readingLine));
     }
