@@ -118,9 +118,9 @@ internal sealed class PassageArea : Grid
     private void RenderFocus()
     {
         bool hideMarks = family == WritingFont.System;
-        // Partial filling is shown only with the system font and only while the word still has
-        // letters remaining; otherwise the word is drawn unfilled.
-        int filled = hideMarks && session.Progress.State == WordAdvance.Remaining ? session.Progress.Filled : 0;
+        // Partial filling is shown only with the system font and only while the typed text
+        // follows the word; otherwise the word is drawn unfilled.
+        int filled = hideMarks && session.Progress.State == TypingSession.State.Typing ? session.Progress.Filled : 0;
         Windows.UI.Color pending = Theme.WithAlpha(Theme.TextColor, hideMarks ? 0.42 : 0.9);
         Windows.UI.Color marker = session.IsOnTrack ? Theme.GoldColor : Theme.Red;
 
