@@ -204,7 +204,7 @@ public sealed class HomeView : Grid, IRebuildable
         {
             Page.Overview => new OverviewView(this),
             Page.Training => new TrainingView(layout, lesson),
-            Page.Practice => new PracticePage(layout),
+            Page.Practice => new TypingTestView(layout),
             Page.Keys => new KeysView(layout),
             Page.Writing => new WritingView(layout),
             _ => new SettingsView(this),

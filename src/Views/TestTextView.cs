@@ -41,7 +41,7 @@ sealed class WordCell : Grid
     public static double CellHeight(bool showsReading, double scale)
         => ((WordHeight + (showsReading ? ReadingHeight : 0)) * scale) + 3 + 3 + 1 + 1;
 
-    public WordCell(TestWord w, WritingFont family, bool showsReading, double scale)
+    public WordCell(Training.TrainingData.Word w, WritingFont family, bool showsReading, double scale)
     {
         this.word = new TextBlock
         {

@@ -1,6 +1,7 @@
 using System.Text;
 using Microsoft.UI.Xaml;
 using OsmanlicaKlavye.Core;
+using OsmanlicaKlavye.Training;
 
 namespace OsmanlicaKlavye.Views;
 
@@ -22,13 +23,13 @@ public sealed class TypingTestModel
     private int duration = Durations.Contains(Settings.Get("practiceDuration", 0))
         ? Settings.Get("practiceDuration", 0) : 0;
 
-    public List<TestWord> Words { get; } = new();
+    public List<TrainingData.Word> Words { get; } = new();
     public List<bool> Results { get; } = new();
-    public List<TestWord> Missed { get; } = new();
+    public List<TrainingData.Word> Missed { get; } = new();
     public string Input { get; private set; } = "";
-    private List<TestWord> pool = new();
-    public Func<TestWord, bool> IsTypeable = _ => true;
-    public Func<TestWord, bool> NeedsAltGr = _ => false;
+    private List<TrainingData.Word> pool = new();
+    public Func<TrainingData.Word, bool> IsTypeable = _ => true;
+    public Func<TrainingData.Word, bool> NeedsAltGr = _ => false;
 
     /// Süresiz partide yazılacak kelime sayısı.
     public const int UntimedWords = 30;
@@ -70,7 +71,7 @@ public sealed class TypingTestModel
     // ---------- Ölçüm ----------
 
     public int Index => Results.Count;
-    public TestWord? Current => Index < Words.Count ? Words[Index] : null;
+    public TrainingData.Word? Current => Index < Words.Count ? Words[Index] : null;
 
     public double Elapsed
     {
@@ -127,7 +128,7 @@ public sealed class TypingTestModel
         timer = null;
         // The filter is applied here, so IsTypeable and NeedsAltGr must be set before Restart to
         // take effect.
-        pool = Pool(level, TestWord.All).Where(w => IsTypeable(w)
+        pool = Pool(level, TrainingData.Shared?.Words ?? []).Where(w => IsTypeable(w)
             && (level != Level.Basic || !NeedsAltGr(w))).ToList();
         Words.Clear();
         AppendWords();
@@ -148,7 +149,7 @@ public sealed class TypingTestModel
     private void AppendWords()
     {
         if (pool.Count == 0) return;
-        var picked = new List<TestWord>();
+        var picked = new List<TrainingData.Word>();
         while (picked.Count < 60)
         {
             var w = pool[Rng.Next(pool.Count)];
@@ -324,7 +325,7 @@ public sealed class TypingTestModel
     /// Advanced skips the first 600 words and keeps only those of 4 or more runes. Medium overlaps
     /// both other levels.
     /// </summary>
-    private static List<TestWord> Pool(Level l, List<TestWord> words) => l switch
+    private static List<TrainingData.Word> Pool(Level l, List<TrainingData.Word> words) => l switch
     {
         Level.Basic => words.Take(300).ToList(),
         Level.Medium => words.Take(1200).ToList(),

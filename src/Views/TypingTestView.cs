@@ -58,7 +58,7 @@ public sealed class TypingTestView : Grid {
     private bool compact;
     private Size pageSize = new Size(780, 640);
     private double Scale => PageScale.Of(pageSize);
-    private TypingTestModel.Phase shownPhase = TypingTestModel.Phase.WaitingForStart;
+    private TypingTestModel.Phase shownPhase = TypingTestModel.Phase.Ready;
     private int renderedWords = -1;
     private int renderedGeneration = -1;
 
@@ -292,7 +292,7 @@ public sealed class TypingTestView : Grid {
         // ShowsKeyboard is read again after Set, so this branch follows the new value.
         if (ShowsKeyboard) {
             keyboardHost.Visibility = Visibility.Visible;
-            Anim.Set(keyboardHost, y: 60, opacity: 0);
+            Anim.Set(keyboardHost, offsetY: 60, opacity: 0);
             Anim.Move(keyboardHost, 0, 0, 250, Ease.InOut);
             Anim.Fade(keyboardHost, 1, 250, Ease.InOut);
         } else {
@@ -383,7 +383,7 @@ public sealed class TypingTestView : Grid {
                 Theme.Brush(Theme.Red), 13, B.Medium, 6));
             return;
         }
-        if (test.CurrentPhase == TypingTestModel.Phase.WaitingForStart) {
+        if (test.CurrentPhase == TypingTestModel.Phase.Ready) {
             statusHost.Children.Add(B.Text("İlk doğru harfle başlar", 13, color: Theme.Secondary));
             return;
         }
