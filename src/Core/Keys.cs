@@ -26,6 +26,11 @@ namespace OsmanlicaKlavye.Core
         /// considered as well.
         /// </summary>
         public const string TestUpdates = "testUpdates";
+        /// <summary>
+        /// Updater.FeedUrl reads the appcast address from this; without it the address in the code
+        /// is used.
+        /// </summary>
+        public const string UpdateFeedUrl = "updateFeedUrl";
 
         // Writing view
         public const string WritingDraft = "writingDraft";

@@ -12,7 +12,12 @@ namespace OsmanlicaKlavye.Core
     /// <summary>Checks the Sparkle appcast and installs the signed setup it points to.</summary>
     public sealed class Updater
     {
-        public const string FeedUrl = "https://updates.example/windows/appcast.xml";
+        /// <summary>
+        /// The appcast address: the updateFeedUrl setting when it is set, otherwise the address
+        /// given here.
+        /// </summary>
+        public static string FeedUrl =>
+            Settings.GetString(Keys.UpdateFeedUrl) ?? "https://updates.example/windows/appcast.xml";
 
         /// <summary>Ed25519 public key matching the Sparkle key the appcast is signed with.</summary>
         public const string PublicKey = "b4ChZe28vw4KF40JNoPY0II991NbUIXElBXfSwUQhG8=";
