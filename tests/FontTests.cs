@@ -4,9 +4,10 @@ using Xunit;
 
 namespace OsmanlicaKlavye.Tests;
 
-/// <summary>The user's font folder follows LocalApplicationData, which on Linux is $XDG_DATA_HOME.</summary>
-[CollectionDefinition(nameof(FontTests), DisableParallelization = true)]
-[Collection(nameof(FontTests))]
+/// <summary>The user's font folder follows LocalApplicationData, which on Linux is $XDG_DATA_HOME.
+/// Tests that move it run alone ("DataHome"), apart from those that write settings.</summary>
+[CollectionDefinition("DataHome", DisableParallelization = true)]
+[Collection("DataHome")]
 public sealed class FontTests : IDisposable
 {
     private readonly string? savedHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");

@@ -4,6 +4,7 @@ using OsmanlicaKlavye.Training;
 using Xunit;
 using Mode = OsmanlicaKlavye.Training.TypingSession.Mode;
 
+[Collection("DataHome")]
 public class LessonTests
 {
     /// <summary>Feeds keys into the session the way SessionView's input box does.</summary>

@@ -1,4 +1,3 @@
-using Microsoft.UI.Dispatching;
 using Microsoft.Win32;
 
 namespace OsmanlicaKlavye.Core;
@@ -33,25 +32,19 @@ public sealed class FontManager
     /// <summary>%WINDIR%\Fonts; empty where there is none.</summary>
     private static string SystemFontDir => Environment.GetFolderPath(Environment.SpecialFolder.Fonts);
 
-    private readonly DispatcherQueue? ui = UiQueue();
+    /// <summary>
+    /// The UI thread's context when the manager is first used there (the window sets it); null in
+    /// the --background and --machine processes, where the event is raised directly.
+    /// </summary>
+    private readonly SynchronizationContext? ui = SynchronizationContext.Current;
     private Dictionary<OttomanFontFamily, Status> statuses;
 
     private FontManager() => statuses = Scan();
 
-    /// <summary>
-    /// The queue of the thread that first uses the manager; null off the UI thread and in the
-    /// --background process, where the Windows App Runtime is not started and the call throws.
-    /// </summary>
-    private static DispatcherQueue? UiQueue()
-    {
-        try { return DispatcherQueue.GetForCurrentThread(); }
-        catch { return null; }
-    }
-
     private void Raise()
     {
-        if (ui is null || ui.HasThreadAccess) Changed?.Invoke();
-        else ui.TryEnqueue(() => Changed?.Invoke());
+        if (ui is null || SynchronizationContext.Current == ui) Changed?.Invoke();
+        else ui.Post(_ => Changed?.Invoke(), null);
     }
 
     public Status StatusOf(OttomanFontFamily family) => statuses[family];

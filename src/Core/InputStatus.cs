@@ -4,7 +4,7 @@ namespace OsmanlicaKlavye.Core;
 
 /// <summary>
 /// Hangi klavye düzeninin açık olduğunu izler; düzen değişince Changed olayını UI iş parçacığında
-/// verir. Start çağrılana kadar Windows'a dokunmaz.
+/// verir. Açık düzen ilk kullanımda okunur; izleme Start ile başlar.
 /// </summary>
 public sealed class InputStatus
 {
@@ -15,6 +15,9 @@ public sealed class InputStatus
 
     private DispatcherQueueTimer? timer;
     private string? currentKlid;
+
+    // Views built before Start (the overview, the footer card) read the real selection, not null.
+    private InputStatus() => Read();
 
     public event Action? Changed;
 

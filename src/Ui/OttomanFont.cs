@@ -16,6 +16,8 @@ public static class OttomanFont
             Environment.GetFolderPath(Environment.SpecialFolder.Fonts),
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Microsoft", "Windows", "Fonts"),
         }.Any(dir => File.Exists(Path.Combine(dir, file)));
-        return new FontFamily(installed ? family.Title() : $"{Path.Combine(AppContext.BaseDirectory, "Fonts", file)}#{family.Title()}");
+        // XAML loads a font file only through ms-appx (the program's folder, also when unpackaged),
+        // never from a plain file path.
+        return new FontFamily(installed ? family.Title() : $"ms-appx:///Fonts/{file}#{family.Title()}");
     }
 }

@@ -47,8 +47,9 @@ public sealed class TrainingView : Grid
         {
             Route.Lesson { Value: var lesson } => new SessionView(lesson.Title, lesson, () => builder.Plan(lesson),
                 TypingSession.Mode.Lesson, keyboard, ShowMap, () => Open(route),
-                // After the last lesson (and after the weak-letters drill) there is nothing next: back to the map.
-                () => { if (Curriculum.After(lesson) is { } next) Open(new Route.Lesson(next)); else ShowMap(); }),
+                // After the last lesson (and after the weak-letters drill) there is nothing next: no
+                // next callback, so the result card offers retry (Cards.LessonResult, SessionView.OnKeyDown).
+                Curriculum.After(lesson) is { } next ? () => Open(new Route.Lesson(next)) : null!),
             _ => new SessionView("Sınav", null, builder.Exam, TypingSession.Mode.Exam, keyboard,
                 ShowMap, () => Open(route), ShowMap),
         }, animated);
