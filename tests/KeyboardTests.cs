@@ -9,7 +9,7 @@ public class KeyboardTests
 {
     /// <summary>KeyboardModel's stroke lookup over the shipped tables: the first layer, then the
     /// first key, whose cleaned output is exactly the character.</summary>
-    static Dictionary<int, KeyStroke> Strokes(KeyboardLayout layout)
+    internal static Dictionary<int, KeyStroke> Strokes(KeyboardLayout layout)
     {
         var map = new Dictionary<int, KeyStroke>();
         var keys = LayoutTables.Keys(layout);

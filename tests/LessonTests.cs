@@ -93,17 +93,11 @@ public class LessonTests
         Assert.False(new TrainingProgress.ExamResult { Accuracy = 94, Completed = true }.Passed);
     }
 
-    /// <summary>What KeyboardModel's stroke map holds: keys whose cleaned, normalised output is
-    /// one canonical scalar, plus space.</summary>
+    /// <summary>What KeyboardModel's stroke map holds (KeyboardTests.Strokes), plus space.</summary>
     static Func<Rune, bool> CanType(KeyboardLayout layout)
     {
-        HashSet<Rune> made = [new(' ')];
-        foreach (var key in LayoutTables.Keys(layout).Values)
-            foreach (var output in key.Out.Take(4).OfType<string>())
-                if (TypingText.Normalized(TypingText.CleanInsertion(output)).EnumerateRunes()
-                        .Select(TypingText.Canonical).OfType<Rune>().ToList() is [var single])
-                    made.Add(single);
-        return r => TypingText.Canonical(r) is { } c && made.Contains(c);
+        var strokes = KeyboardTests.Strokes(layout);
+        return r => TypingText.Canonical(r) is { } c && (c.Value == ' ' || strokes.ContainsKey(c.Value));
     }
 
     [Theory]

@@ -28,7 +28,10 @@ public sealed class KeyboardCropView : Grid
     private static Canvas Crop(KeyboardView view, IEnumerable<ushort> keys, double widthU, double heightU)
     {
         var wanted = keys.ToHashSet();
-        var rects = KeyRects().Where(k => wanted.Contains(k.Code)).Select(k => k.Rect).ToList();
+        double u = KeyboardView.U;
+        // The caps as KeyboardView laid them out on its canvas, in key units.
+        var rects = ((Canvas)view.Children[0]).Children.OfType<KeyCapView>().Where(c => wanted.Contains(c.Spec.Code))
+            .Select(c => new Rect(Canvas.GetLeft(c) / u, Canvas.GetTop(c) / u, c.Width / u, c.Height / u)).ToList();
         double left = 0, top = 0;
         if (rects.Count > 0)
         {
@@ -37,7 +40,6 @@ public sealed class KeyboardCropView : Grid
             left = Math.Clamp(cx - widthU / 2, 0, Math.Max(0, PcKeyboard.WidthU - widthU));
             top = Math.Clamp(cy - heightU / 2, 0, Math.Max(0, PcKeyboard.HeightU - heightU));
         }
-        double u = KeyboardView.U;
         Canvas.SetLeft(view, -left * u);
         Canvas.SetTop(view, -top * u);
         return new Canvas
@@ -46,20 +48,5 @@ public sealed class KeyboardCropView : Grid
             Clip = new RectangleGeometry { Rect = new Rect(0, 0, widthU * u, heightU * u) },
             Children = { view },
         };
-    }
-
-    /// <summary>Her tuşun U cinsinden yeri, KeyboardView'un dizdiği gibi.</summary>
-    private static IEnumerable<(ushort Code, Rect Rect)> KeyRects()
-    {
-        for (int row = 0; row < PcKeyboard.Rows.Length; row++)
-        {
-            double x = PcKeyboard.Origin, y = PcKeyboard.RowTop(row), h = PcKeyboard.RowHeight(row);
-            foreach (var spec in PcKeyboard.Rows[row])
-            {
-                yield return (spec.Code, new Rect(x, y, spec.Width, spec.Kind == KeyKind.ReturnISO ? 2 : h));
-                if (spec.Code == 0xE048) yield return (0xE050, new Rect(x, y + h / 2, spec.Width, h / 2));
-                x += spec.Width;
-            }
-        }
     }
 }

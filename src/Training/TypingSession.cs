@@ -143,7 +143,8 @@ public sealed class TypingSession
         var now = DateTime.Now;
         StartedAt ??= now;
         string fresh = TypingText.CleanInsertion(Added());
-        bool right = Follow(Keys(text)) is not null && fresh.EnumerateRunes().All(r => TypingText.Canonical(r) is not null);
+        var keys = Keys(text);
+        bool right = Follow(keys) is not null && fresh.EnumerateRunes().All(r => TypingText.Canonical(r) is not null);
         if (right)
         {
             foreach (Rune r in fresh.EnumerateRunes())
@@ -178,9 +179,9 @@ public sealed class TypingSession
         }
         typed = text;
         // A word ends with its space: in a lesson only once it is right, in an exam always.
-        if (exam ? text.EndsWith(' ') : IsComplete(Keys(text)))
+        if (exam ? text.EndsWith(' ') : IsComplete(keys))
         {
-            if (!IsComplete(Keys(text))) WrongWords.Add((item.Text, text.TrimEnd()));
+            if (!IsComplete(keys)) WrongWords.Add((item.Text, text.TrimEnd()));
             Results.Add(new Result(errors));
             errors = 0;
             Expect();

@@ -1,7 +1,7 @@
-using System.Globalization;
 using System.Text;
 using Microsoft.UI.Xaml.Media;
 using OsmanlicaKlavye.Core;
+using OsmanlicaKlavye.Training;
 using OsmanlicaKlavye.Ui;
 
 namespace OsmanlicaKlavye.Views;
@@ -33,7 +33,7 @@ public static class TrainingNames
 
     /// <summary>Whether every scalar of the text is a combining mark (hareke, şedde…).</summary>
     public static bool IsMark(string character) =>
-        character.Length > 0 && character.EnumerateRunes().All(r => Rune.GetUnicodeCategory(r) == UnicodeCategory.NonSpacingMark);
+        character.Length > 0 && character.EnumerateRunes().All(TypingText.IsMark);
 
     /// <summary>A lone mark sits on a tatweel so it can be seen; anything else is shown as it is.</summary>
     public static string Displayable(string character) => IsMark(character) ? "\u0640" + character : character;

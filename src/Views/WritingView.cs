@@ -31,7 +31,7 @@ public sealed class WritingView : Grid
 
     static WritingFont Family => WritingFontInfo.Current;
     /// <summary>An unlisted saved size falls back to the middle one.</summary>
-    static int TextSize => Sizes.Any(s => s.Size == Settings.Get(Keys.WritingSize, 0)) ? Settings.Get(Keys.WritingSize, 0) : 32;
+    static int TextSize => Settings.Get(Keys.WritingSize, 32) is var size && Sizes.Any(s => s.Size == size) ? size : 32;
     static bool ShowsKeyboard => Settings.Get(Keys.WritingShowsKeyboard, true);
     static bool Separated => Settings.GetBool(Keys.WritingSeparated);
     /// <summary>The Unicode panel exists only in developer mode; there it is open unless closed.</summary>
