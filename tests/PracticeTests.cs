@@ -26,6 +26,17 @@ public class PracticeTests
     }
 
     [Fact]
+    public void APoolOfOneTypeableWordStillFillsTheTest()
+    {
+        var only = Shipped[0];
+        var draw = Task.Run(() => new TypingTestModel
+            { IsTypeable = w => w == only, CurrentLevel = TypingTestModel.Level.Basic });
+        Assert.True(draw.Wait(TimeSpan.FromSeconds(10)));
+        Assert.NotEmpty(draw.Result.Words);
+        Assert.All(draw.Result.Words, w => Assert.Equal(only, w));
+    }
+
+    [Fact]
     public void BlankOrWrongFirstInputDoesNotStart()
     {
         var test = new TypingTestModel { CurrentLevel = TypingTestModel.Level.Basic };

@@ -521,6 +521,14 @@ public sealed class KeyboardModel
     public void PlayTyping(string[] phrases)
     {
         demo?.Cancel();
+        // A new demo starts from an empty line, even when the last one was stopped mid-phrase.
+        TypedDemo = "";
+        if (phrases.Length == 0)
+        {
+            IsDemoPlaying = false;
+            DemoStateChanged?.Invoke();
+            return;
+        }
         IsDemoPlaying = true;
         var cts = demo = new CancellationTokenSource();
         _ = RunTyping(phrases, cts.Token);

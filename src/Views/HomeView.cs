@@ -48,6 +48,7 @@ public sealed class HomeView : Grid, IRebuildable
     TrainingLesson? pendingLesson;
     bool dialogOpen;
     bool paneCompact;
+    Windows.Foundation.TypedEventHandler<NavigationView, NavigationViewSelectionChangedEventArgs>? selectionChanged;
 
     const double PaneCompactWidth = 960;
     const VirtualKey CommaKey = (VirtualKey)188;
@@ -144,12 +145,15 @@ public sealed class HomeView : Grid, IRebuildable
         nav.PaneFooter = footerStatus;
         RenderStatus();
 
-        nav.SelectionChanged += (_, args) =>
+        // The previous rebuild's handler is removed, so one selection runs one handler.
+        if (selectionChanged is not null) nav.SelectionChanged -= selectionChanged;
+        selectionChanged = (_, args) =>
         {
             // Navigate sets SelectedItem before calling ShowPage. The page check stops the view
             // from being built twice for one navigation.
             if (args.SelectedItem is NavigationViewItem { Tag: Page p } && p != page) ShowPage(p);
         };
+        nav.SelectionChanged += selectionChanged;
         Children.Add(nav);
         // Selection is set before the forced show, so the rail and the content agree on the first
         // page.

@@ -20,6 +20,7 @@ public sealed class KeysView : Grid, IRebuildable
     ushort? selected;
     bool copied;
     PcKeyboard.Mods? copiedLayer;
+    SizeChangedEventHandler? resize;
 
     static readonly (string Title, PcKeyboard.Mods Value)[] Layers =
     [
@@ -103,7 +104,10 @@ public sealed class KeysView : Grid, IRebuildable
         var content = VStack(18, heading, picker, keyboardBox, detail, Spacer());
         // The keyboard gets whatever height is left after about 330 of other content, but never
         // less than 180. For example, a height of 760 gives 430, and 400 gives 180.
-        SizeChanged += (_, e) => keyboardBox.MaxHeight = Math.Max(180, e.NewSize.Height - 330);
+        // The previous rebuild's handler is removed, so only the shown keyboard box is sized.
+        if (resize is not null) SizeChanged -= resize;
+        resize = (_, e) => keyboardBox.MaxHeight = Math.Max(180, e.NewSize.Height - 330);
+        SizeChanged += resize;
         // Before layout, ActualHeight is 0, so 760 is assumed. This gives 430 until the first
         // SizeChanged.
         keyboardBox.MaxHeight = Math.Max(180, (ActualHeight > 0 ? ActualHeight : 760) - 330);

@@ -531,7 +531,8 @@ public sealed class SessionView : Grid
     WritingFont Family => WritingFontInfo.Current;
     /// <summary>Klavye isteğe bağlı.</summary>
     bool ShowsKeyboardSetting => Settings.Get("trainingShowsKeyboard", true);
-    bool ShowsReading => Settings.Get("trainingShowsReading", true);
+    /// <summary>Sınavda okunuş gösterilmez.</summary>
+    bool ShowsReading => !IsExam && Settings.Get("trainingShowsReading", true);
     /// <summary>Sınavda ve sonuçta klavye gösterilmez.</summary>
     bool ShowsKeyboard => !IsExam && ShowsKeyboardSetting && session.CurrentPhase != TypingSession.Phase.Finished;
 }

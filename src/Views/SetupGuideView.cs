@@ -62,6 +62,8 @@ public sealed class SetupGuideView : Grid, IRebuildable
     {
         Children.Clear();
         sidebar.Children.Clear();
+        // The content host and button bar are reused, so they leave the previous right-hand grid.
+        if (content.Parent is Panel oldRight) oldRight.Children.Clear();
         var divider = B.Column(B.Divider(vertical: true), 1);
         var right = new Grid { Background = new SolidColorBrush(Theme.IsDark ? Theme.White(0.23, 0.3) : Theme.White(1.0, 0.5)) }.Column(2);
         right.RowDefinitions.Add(new() { Height = new(1, GridUnitType.Star) });

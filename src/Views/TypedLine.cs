@@ -74,9 +74,10 @@ internal sealed class TypedLine : Grid
                 else
                 {
                     // Any non-empty update, or an empty one while nothing is shown, swaps
-                    // instantly and restores opacity, in case a fade was under way.
+                    // instantly and restores opacity, ending a fade that was under way so its
+                    // clean-up does not clear the new text.
                     text.Text = keyboard.TypedDemo;
-                    text.Opacity = 1;
+                    Anim.Set(text, opacity: 1);
                 }
             });
         }

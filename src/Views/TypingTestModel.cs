@@ -145,7 +145,7 @@ public sealed class TypingTestModel
         Changed?.Invoke();
     }
 
-    /// Havuzdan rastgele kelime çeker; iki kelime üst üste aynı olmasın.
+    /// Havuzdan rastgele kelime çeker; iki kelime üst üste aynı olmasın (tek kelimelik havuz hariç).
     private void AppendWords()
     {
         if (pool.Count == 0) return;
@@ -155,8 +155,8 @@ public sealed class TypingTestModel
             var w = pool[Rng.Next(pool.Count)];
             var prev = picked.Count > 0 ? picked[^1] : Words.LastOrDefault();
             // The previous word can come from the end of Words, so no duplicate pair forms across
-            // refills either.
-            if (w != prev) picked.Add(w);
+            // refills either. A pool of one word can only repeat it.
+            if (w != prev || pool.Count == 1) picked.Add(w);
         }
         Words.AddRange(picked);
     }
