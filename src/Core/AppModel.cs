@@ -34,14 +34,14 @@ public sealed class AppModel
     {
         // ForceSetup wins over everything; otherwise a debug page counts as completed even if the
         // stored flag is false.
-        get => !DebugArgs.ForceSetup && (DebugArgs.Page != null || Settings.GetBool("setupCompleted"));
+        get => !DebugArgs.ForceSetup && (DebugArgs.Page != null || Settings.GetBool(Keys.SetupCompleted));
         set
         {
             DebugArgs.ForceSetup = false;
             // Clearing completion also drops the debug page, or the getter would keep reporting
             // completed.
             if (!value) DebugArgs.Page = null;
-            Settings.Set("setupCompleted", value);
+            Settings.Set(Keys.SetupCompleted, value);
             Notify("setupCompleted");
         }
     }
@@ -49,10 +49,10 @@ public sealed class AppModel
     public KeyboardLayout Layout
     {
         // An unknown or missing stored value falls back to the suggested layout.
-        get => KeyboardLayoutInfo.FromRaw(Settings.GetString("selectedLayout")) ?? KeyboardLayoutInfo.Suggested;
+        get => KeyboardLayoutInfo.FromRaw(Settings.GetString(Keys.SelectedLayout)) ?? KeyboardLayoutInfo.Suggested;
         set
         {
-            Settings.Set("selectedLayout", KeyboardLayoutInfo.RawValue(value));
+            Settings.Set(Keys.SelectedLayout, KeyboardLayoutInfo.RawValue(value));
             Notify("layout");
         }
     }

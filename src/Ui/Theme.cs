@@ -17,7 +17,7 @@ public static class Theme {
     public static AppAppearance Appearance {
         // A debug override wins over the saved setting. A missing or unrecognised value means
         // System.
-        get => (DebugArgs.Theme ?? Settings.Get<string>("appearance", "system")) switch {
+        get => (DebugArgs.Theme ?? Settings.Get<string>(Keys.Appearance, "system")) switch {
             "light" => AppAppearance.Light,
             "dark" => AppAppearance.Dark,
             _ => AppAppearance.System,
@@ -31,7 +31,7 @@ public static class Theme {
         // Cleared first; otherwise a debug value would keep masking the saved choice for the rest
         // of the session.
         DebugArgs.Theme = null;
-        Settings.Set("appearance", value switch { AppAppearance.Light => "light",
+        Settings.Set(Keys.Appearance, value switch { AppAppearance.Light => "light",
             AppAppearance.Dark => "dark", _ => "system" });
     }
 

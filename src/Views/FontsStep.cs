@@ -46,13 +46,13 @@ namespace OsmanlicaKlavye.Views
         {
             // Anything other than "arabi" or "system", including a missing key, reads back as Duz,
             // so a stored value with no match falls back to the default font.
-            get => Settings.GetString("writingFont") switch
+            get => Settings.GetString(Keys.WritingFont) switch
             {
                 "arabi" => WritingFont.Arabi,
                 "system" => WritingFont.System,
                 _ => WritingFont.Duz,
             };
-            set => Settings.Set("writingFont", value.Raw());
+            set => Settings.Set(Keys.WritingFont, value.Raw());
         }
 
         // Açılır listede gösterilecek sıra.

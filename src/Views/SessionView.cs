@@ -239,7 +239,7 @@ public sealed class SessionView : Grid
     void ToggleKeyboard()
     {
         if (IsExam) return; // sınavda bu seçenek hiç yok
-        Settings.Set("trainingShowsKeyboard", !ShowsKeyboardSetting);
+        Settings.Set(Keys.TrainingShowsKeyboard, !ShowsKeyboardSetting);
         toggleHost.Children.Clear();
         toggleHost.Children.Add(B.Centered(KeyboardToggle.Make(ShowsKeyboardSetting, ToggleKeyboard)));
         if (ShowsKeyboard)
@@ -349,7 +349,7 @@ public sealed class SessionView : Grid
             toolButtons.Add(fontButton);
             if (!IsExam) toolButtons.Add(ToolButtons.Toggle("Okunuş", "reading", ShowsReading, on =>
             {
-                Settings.Set("trainingShowsReading", on);
+                Settings.Set(Keys.TrainingShowsReading, on);
                 RenderWords();
             }));
             toolButtons.Add(ToolButtons.Make("Baştan", "refresh", onRetry, "Ctrl+R"));
@@ -530,9 +530,9 @@ public sealed class SessionView : Grid
     bool IsExam => session.SessionMode == TypingSession.Mode.Exam;
     WritingFont Family => WritingFontInfo.Current;
     /// <summary>Klavye isteğe bağlı.</summary>
-    bool ShowsKeyboardSetting => Settings.Get("trainingShowsKeyboard", true);
+    bool ShowsKeyboardSetting => Settings.Get(Keys.TrainingShowsKeyboard, true);
     /// <summary>Sınavda okunuş gösterilmez.</summary>
-    bool ShowsReading => !IsExam && Settings.Get("trainingShowsReading", true);
+    bool ShowsReading => !IsExam && Settings.Get(Keys.TrainingShowsReading, true);
     /// <summary>Sınavda ve sonuçta klavye gösterilmez.</summary>
     bool ShowsKeyboard => !IsExam && ShowsKeyboardSetting && session.CurrentPhase != TypingSession.Phase.Finished;
 }

@@ -41,7 +41,7 @@ public sealed class SettingsView : Grid, IRebuildable
         // restored once the new ScrollViewer loads.
         if (scroll != null) scrollOffset = scroll.VerticalOffset;
         Children.Clear();
-        var development = Settings.GetBool("developerMode");
+        var development = Settings.GetBool(Keys.DeveloperMode);
 
         var appearance = new Segmented<AppAppearance>(
             Enum.GetValues<AppAppearance>().Select(a => (a, Theme.Title(a))), Theme.Appearance);
@@ -95,7 +95,7 @@ public sealed class SettingsView : Grid, IRebuildable
         var hasProgress = training.Lessons.Count > 0 || training.Exams.Count > 0 || training.Chars.Count > 0;
         var developerToggle = new ToggleSwitch { IsOn = development, OnContent = "", OffContent = "", MinWidth = 0 };
         // A rebuild is needed so the test-updates row appears or disappears with developer mode.
-        developerToggle.Toggled += (_, _) => { Settings.Set("developerMode", developerToggle.IsOn); Rebuild(); };
+        developerToggle.Toggled += (_, _) => { Settings.Set(Keys.DeveloperMode, developerToggle.IsOn); Rebuild(); };
         Microsoft.UI.Xaml.Automation.AutomationProperties.SetName(developerToggle, "Gelişmiş yazma araçları");
 
         var rows = new List<UIElement>
@@ -117,9 +117,9 @@ public sealed class SettingsView : Grid, IRebuildable
         // developer mode is turned off.
         if (development)
         {
-            var exposure = Settings.GetBool("testUpdates");
+            var exposure = Settings.GetBool(Keys.TestUpdates);
             var testToggle = new ToggleSwitch { IsOn = exposure, OnContent = "", OffContent = "", MinWidth = 0 };
-            testToggle.Toggled += (_, _) => { Settings.Set("testUpdates", testToggle.IsOn); Rebuild(); };
+            testToggle.Toggled += (_, _) => { Settings.Set(Keys.TestUpdates, testToggle.IsOn); Rebuild(); };
             rows.Add(SettingsUi.Row("Test sürümlerini al", testToggle, exposure ? "Henüz herkese açılmamış sürümler de yüklenir." : null));
         }
         var uninstall = B.Button("Osmanlıca Klavyeyi Kaldır…", async () => await Uninstall());

@@ -19,9 +19,9 @@ public sealed class TypingTestModel
     /// <summary>
     /// An unknown saved level falls back to Basic. An unlisted saved duration falls back to 0.
     /// </summary>
-    private Level level = FromRaw(Settings.GetString("practiceLevel"));
-    private int duration = Durations.Contains(Settings.Get("practiceDuration", 0))
-        ? Settings.Get("practiceDuration", 0) : 0;
+    private Level level = FromRaw(Settings.GetString(Keys.PracticeLevel));
+    private int duration = Durations.Contains(Settings.Get(Keys.PracticeDuration, 0))
+        ? Settings.Get(Keys.PracticeDuration, 0) : 0;
 
     public List<TrainingData.Word> Words { get; } = new();
     public List<bool> Results { get; } = new();
@@ -47,13 +47,13 @@ public sealed class TypingTestModel
     {
         get => level;
         // Changing the level or duration saves it and discards the run in progress.
-        set { level = value; Settings.Set("practiceLevel", Raw(value)); Restart(); }
+        set { level = value; Settings.Set(Keys.PracticeLevel, Raw(value)); Restart(); }
     }
 
     public int Duration
     {
         get => duration;
-        set { duration = value; Settings.Set("practiceDuration", value); Restart(); }
+        set { duration = value; Settings.Set(Keys.PracticeDuration, value); Restart(); }
     }
 
     public bool IsTimed => duration > 0;

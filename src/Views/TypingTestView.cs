@@ -50,8 +50,8 @@ public sealed class TypingTestView : Grid {
     private UIElement? running;
 
     private WritingFont Family => WritingFontInfo.Current;
-    private bool ShowsKeyboard => Settings.Get("testShowsKeyboard", true);
-    private bool ShowsReading => Settings.Get("testShowsReading", true);
+    private bool ShowsKeyboard => Settings.Get(Keys.TestShowsKeyboard, true);
+    private bool ShowsReading => Settings.Get(Keys.TestShowsReading, true);
 
     private bool settingInput;
     private bool narrow;
@@ -227,7 +227,7 @@ public sealed class TypingTestView : Grid {
         AutomationProperties.SetName(level, "Seviye");
 
         var reading = ToolButtons.Toggle("Okunuş", "reading", ShowsReading, on => {
-            Settings.Set("testShowsReading", on);
+            Settings.Set(Keys.TestShowsReading, on);
             renderedWords = -1;
             RenderBoard();
         });
@@ -287,7 +287,7 @@ public sealed class TypingTestView : Grid {
     }
 
     private void ToggleKeyboard() {
-        Settings.Set("testShowsKeyboard", !ShowsKeyboard);
+        Settings.Set(Keys.TestShowsKeyboard, !ShowsKeyboard);
         RenderToggle();
         // ShowsKeyboard is read again after Set, so this branch follows the new value.
         if (ShowsKeyboard) {
