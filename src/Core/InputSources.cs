@@ -146,7 +146,7 @@ public static class InputSources
 
         // Every language that lists this layout has it removed, not just LanguageId.
         foreach (var tip in UserProfileTips().Where(t => t.EndsWith(":" + klid.ToUpperInvariant(), StringComparison.Ordinal)))
-            removed |= Native.InstallLayoutOrTip(tip, 1);
+            removed |= Native.InstallLayoutOrTip(tip, Native.ILOT_UNINSTALL);
 
         using var preload = Registry.CurrentUser.OpenSubKey(@"Keyboard Layout\Preload", true);
         using var subs = Registry.CurrentUser.OpenSubKey(@"Keyboard Layout\Substitutes", true);
@@ -162,7 +162,7 @@ public static class InputSources
 
                 // The tip is built from the layout's own last four digits as its language. This
                 // covers layouts that are only in Preload.
-                removed |= Native.InstallLayoutOrTip(klid[^4..] + ":" + klid, 1);
+                removed |= Native.InstallLayoutOrTip(klid[^4..] + ":" + klid, Native.ILOT_UNINSTALL);
                 if (preload.GetValue(name) is not null)
                 {
                     // The value is deleted only if it is still present after the uninstall call.
@@ -196,9 +196,9 @@ public static class InputSources
     public static bool Select(string klid)
     {
         var hkl = Native.LoadKeyboardLayoutW(klid, 0);
-        // 0x100 is the flag that applies the layout to the whole process. Fails if either loading
+        // KLF_SETFORPROCESS applies the layout to the whole process. Fails if either loading
         // or activating returns zero.
-        return hkl != nint.Zero && Native.ActivateKeyboardLayout(hkl, 0x100) != nint.Zero;
+        return hkl != nint.Zero && Native.ActivateKeyboardLayout(hkl, Native.KLF_SETFORPROCESS) != nint.Zero;
     }
 }
 

@@ -39,8 +39,7 @@ public static class KeyboardInstaller
     public static List<Entry> RegisteredLayouts()
     {
         var result = new List<Entry>();
-        using var machine = Registry.LocalMachine.OpenSubKey(
-            @"SYSTEM\CurrentControlSet\Control\Keyboard Layouts");
+        using var machine = Registry.LocalMachine.OpenSubKey(InputSources.LayoutsKey);
         if (machine is null) return result;
         foreach (var name in machine.GetSubKeyNames())
         {
@@ -150,7 +149,7 @@ public static class KeyboardInstaller
         // Recorded before any change, so the Arabic language is only flagged as added by the app
         // when the user did not already have it.
         var hadArabic = InputSources.UserProfileTips().Any(t => t.StartsWith("0401:"))
-            || UserLanguages().Any(l => l.Equals("ar-SA", StringComparison.OrdinalIgnoreCase));
+            || UserLanguages().Any(l => l.Equals(InputSources.LanguageTag, StringComparison.OrdinalIgnoreCase));
 
         // Legacy and replaced layouts are removed from the user's list first.
         foreach (var klid in legacyKlids) InputSources.RemoveFromUserList(klid);
@@ -287,7 +286,7 @@ public static class KeyboardInstaller
     {
         // The layout is added under the Arabic language (0401) and then loaded into the session
         // with no flags.
-        InputSources.AddToUserList(klid, "0401");
+        InputSources.AddToUserList(klid, InputSources.LanguageId);
         Native.LoadKeyboardLayoutW(klid, 0);
     }
 
@@ -305,7 +304,7 @@ public static class KeyboardInstaller
     public static bool AddToUserList(KeyboardLayout layout)
     {
         var klid = Klid(layout);
-        return klid is not null && (InputSources.AddToUserList(klid, "0401") || InputSources.IsInUserList(klid));
+        return klid is not null && (InputSources.AddToUserList(klid, InputSources.LanguageId) || InputSources.IsInUserList(klid));
     }
 
     /// <summary>Removes layouts (from both the user's list and the machine registry) and the Arabic language if it was added by the app.</summary>
@@ -357,7 +356,7 @@ public static class KeyboardInstaller
         catch (Exception e)
         {
             Log.Write("AddToUserListFresh: " + e.Message);
-            return InputSources.AddToUserList(klid, "0401");
+            return InputSources.AddToUserList(klid, InputSources.LanguageId);
         }
     }
 
@@ -724,9 +723,8 @@ public static class KeyboardInstaller
         // A random suffix keeps repeated moves of the same file from colliding.
         var aside = path + "." + Guid.NewGuid().ToString("N") + ".old";
         File.Move(path, aside);
-        // Flag 0x4 is MOVEFILE_DELAY_UNTIL_REBOOT; a null target means delete at the next restart,
-        // which needs administrator rights.
-        Native.MoveFileExW(aside, null, 0x4);  // MOVEFILE_DELAY_UNTIL_REBOOT
+        // A null target means delete at the next restart, which needs administrator rights.
+        Native.MoveFileExW(aside, null, Native.MOVEFILE_DELAY_UNTIL_REBOOT);
     }
 
     public static void OpenLanguageSettings() =>

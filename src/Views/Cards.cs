@@ -278,7 +278,7 @@ internal static class Cards
                 Rule("eye", "Klavye, ipucu ve okunuş gösterilmez."),
                 Rule("space", "Her kelimeden sonra boşluğa basın; geçilen kelimeye dönülmez."),
                 Rule("font", "Hadislerin harekeleri de yazılır; harekelerin sırası önemli değildir."),
-                Rule("seal", $"Geçmek için metnin tamamını en az %{95} doğrulukla yazın.")).MaxW(520).Centered(),
+                Rule("seal", $"Geçmek için metnin tamamını en az %{TrainingProgress.ExamResult.PassAccuracy} doğrulukla yazın.")).MaxW(520).Centered(),
             progress.BestExam is { } best
                 ? B.Label($"En iyi sonucunuz: {best.WordsPerMinute} kelime/dk · %{best.Accuracy}" +
                           (best.Passed ? " · geçti" : ""), "trophy", Theme.Secondary).Centered()
@@ -295,9 +295,7 @@ internal static class Cards
         // A missing accuracy is treated as zero, so an exam with no typed words shows 0% and
         // fails.
         var accuracy = session.Accuracy ?? 0;
-        // The 95% pass mark here must stay equal to the figure quoted in the intro rules and the
-        // failure message.
-        var passed = complete && accuracy >= 95;
+        var passed = complete && accuracy >= TrainingProgress.ExamResult.PassAccuracy;
 
         UIElement? trouble = null;
         if (session.WrongWords.Count > 0)
@@ -336,7 +334,7 @@ internal static class Cards
             B.VStack(4,
                 B.Text(passed ? "Sınavı geçtiniz" : complete ? "Sınav tamamlandı" : "Sınav yarıda bitirildi", 26, B.Semibold).Centered(),
                 B.Text(passed ? $"Yazı Mektubu'nu %{accuracy} doğrulukla yazdınız."
-                               : $"Geçmek için metnin tamamını en az %{95} doğrulukla yazmalısınız.", 14, null, Theme.Secondary).Centered()),
+                               : $"Geçmek için metnin tamamını en az %{TrainingProgress.ExamResult.PassAccuracy} doğrulukla yazmalısınız.", 14, null, Theme.Secondary).Centered()),
             B.VStack(6,
                 B.HStack(40,
                     BigMetric($"%{accuracy}", "doğruluk", passed ? Theme.GoldColor : null),

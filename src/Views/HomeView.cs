@@ -245,7 +245,7 @@ public sealed class HomeView : Grid, IRebuildable
     static UIElement SidebarHeader() =>
         B.Stretch(B.Margin(B.HStack(10, new AppLogo(30), B.VStack(1,
             B.Text("Osmanlıca Klavye", 14, B.Semibold),
-            B.Leading(B.Ottoman("عثمانلیجه قلاويه", 14)))), 16, 44, 12, 16));
+            B.Leading(B.Ottoman(OttomanNames.Full, 14)))), 16, 44, 12, 16));
 
     void RenderStatus()
     {
