@@ -119,8 +119,7 @@ internal static class Cards
         var card = new Grid { Width = 128, Padding = new Thickness(0, 12, 0, 12), Background = Theme.Primary(0.04), CornerRadius = new CornerRadius(14) };
         card.Children.Add(B.VStack(6, stack.ToArray()));
         // Cards for characters without an assigned finger get no colour bar and no finger row.
-        Finger? cardFinger = stroke?.Finger;
-        if (cardFinger is { } cf)
+        if (stroke?.Finger is { } cf)
             card.Children.Add(new Border
             {
                 Width = 36, Height = 3, CornerRadius = new CornerRadius(1.5),
@@ -218,7 +217,7 @@ internal static class Cards
                     .Margin(0, 4, 0, 0)).Centered(),
             trouble.Count > 0
                 ? B.HStack(8, new UIElement[] { B.Text("Zorlandığınız:", 13, null, Theme.Secondary) }
-                        .Concat(trouble.Select(t => (UIElement)Glyph.Make(t, Theme.Orange, 22)))
+                        .Concat(trouble.Select(t => Glyph.Make(t, Theme.Orange, 22)))
                         .ToArray()).Centered()
                 : null,
             B.HStack(10, buttons.ToArray()).Centered()));

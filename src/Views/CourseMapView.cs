@@ -238,13 +238,12 @@ internal sealed class CourseMapView : Grid
             var card = B.Stretch(B.Box(stack,
                 background: isSelected ? Theme.GoldA(0.12) : Theme.Primary(0.04), radius: 12,
                 stroke: isSelected ? Theme.GoldA(0.5) : null, strokeWidth: 1, padding: new Thickness(10)));
-            var captured = unit;
             B.Clickable(card, () =>
             {
                 // Clicking the already chosen unit does nothing, so the list is not swapped for an
                 // identical one.
-                if (unitId == captured.Id) return;
-                unitId = captured.Id;
+                if (unitId == unit.Id) return;
+                unitId = unit.Id;
                 // isSelected is fixed when each card is built, so the whole picker is rebuilt to
                 // move the highlight.
                 pickerSlot.Children.Clear();

@@ -283,7 +283,7 @@ public sealed class HomeView : Grid, IRebuildable
         row.ColumnDefinitions[1].Width = new GridLength(1, GridUnitType.Star);
         return B.Margin(B.Box(B.VStack(2,
             row,
-            on ? null : (UIElement)B.Margin(B.Wrap(B.Text($"Osmanlıcaya geçmek için {InputShortcut.Description}", 11, color: Theme.Secondary)), 15, 0, 0, 0)),
+            on ? null : B.Margin(B.Wrap(B.Text($"Osmanlıcaya geçmek için {InputShortcut.Description}", 11, color: Theme.Secondary)), 15, 0, 0, 0)),
             Theme.Brush(Theme.WithAlpha(color, 0.12)), 8,
             padding: new Thickness(10, 7, 10, 7)), 12, 4, 12, 6);
     }

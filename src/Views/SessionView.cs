@@ -332,12 +332,10 @@ public sealed class SessionView : Grid
             foreach (var font in WritingFontInfo.All)
             {
                 var choice = new RadioMenuFlyoutItem { Text = WritingFontInfo.Title(font), IsChecked = font == Family, GroupName = "font" };
-                // Each menu item keeps its own font.
-                var captured = font;
                 choice.Click += (_, _) =>
                 {
-                    WritingFontInfo.Current = captured;
-                    input.FontFamily = WritingFontInfo.Family(captured);
+                    WritingFontInfo.Current = font;
+                    input.FontFamily = WritingFontInfo.Family(font);
                     RenderWords();
                     // The header is rebuilt so the radio checks reflect the newly chosen font.
                     RenderHeader();
