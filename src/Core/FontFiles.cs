@@ -20,12 +20,12 @@ public sealed record FontFile(string Path, string PostScriptName, string FamilyN
             // The first dotted number is taken, so "Version 2.105" becomes 2.105. With no match,
             // the version is 0.
             Match m = new Regex(@"(\d+\.\d+)").Match(versionText);
-            string version2 = m.Success ? m.Groups[1].Value : "0";
+            string versionNumber = m.Success ? m.Groups[1].Value : "0";
             string family = names.TryGetValue(1, out string? f) ? f : postScript;
             return new FontFile(path, postScript, family,
-                                double.TryParse(version2,
+                                double.TryParse(versionNumber,
                                                 System.Globalization.CultureInfo.InvariantCulture,
-                                                out double v) ? v : 0, version2);
+                                                out double v) ? v : 0, versionNumber);
         }
         catch
         {

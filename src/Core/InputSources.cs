@@ -186,10 +186,10 @@ public static class InputSources
             return null;
 
         var language = Convert.ToInt64(klid[^4..], 16);
-        var laye = Convert.ToInt64(layout, 16);
+        var layoutId = Convert.ToInt64(layout, 16);
         // Layout Id "0001" with language 0401 gives 0xF0010401. The int cast makes it negative,
         // and it is then sign-extended to nint.
-        return (nint)(int)((0xF000L | laye) << 16 | language);
+        return (nint)(int)((0xF000L | layoutId) << 16 | language);
     }
 
     /// Loads the layout and activates it for the whole process.

@@ -122,7 +122,7 @@ public static class KeyboardInstaller
     public static bool HasLegacyInstall => LegacyInstalls().Count > 0;
 
     /// <summary>Ottoman layouts the user's list refers to though their registration is missing.</summary>
-    private static List<string> OrphanUserTips()
+    private static List<string> OrphanUserKlids()
     {
         var registered = RegisteredLayouts().ToDictionary(e => e.Klid);
         // Tips read from the user profile have the form "LLLL:KLID"; skipping the first five
@@ -201,7 +201,7 @@ public static class KeyboardInstaller
         if (!IsLoaded(klidNew)) Reload(klidNew);
 
         // An Ottoman layout that no longer has a registration is dropped from the list
-        foreach (var orphan in OrphanUserTips())
+        foreach (var orphan in OrphanUserKlids())
             InputSources.RemoveFromUserList(orphan);
     }
 
@@ -227,7 +227,7 @@ public static class KeyboardInstaller
                 .Select(e => e.Klid).ToList();
 
             // Orphaned and replaced KLIDs are followed along the replacement chain to a current layout
-            foreach (var klid in OrphanUserTips().Concat(obsolete))
+            foreach (var klid in OrphanUserKlids().Concat(obsolete))
             {
                 var cur = klid;
                 // The chain is followed at most 16 steps so a replacement loop in the map cannot
@@ -250,7 +250,7 @@ public static class KeyboardInstaller
             }
             // An Ottoman layout that no longer has a registration leaves no working keyboard behind —
             // remove it instead of leaving a dead entry in the user's list.
-            foreach (var orphan in OrphanUserTips())
+            foreach (var orphan in OrphanUserKlids())
                 InputSources.RemoveFromUserList(orphan);
 
             // A layout listed in the user's profile but not loaded in the session is of no use; reload it
