@@ -13,8 +13,8 @@ public static class Curriculum {
         => new() { Id = id, Title = title, Kind = kind, Tip = tip };
 
     private static List<TrainingUnit> BuildUnits() {
-        var u = new List<TrainingUnit>();
-        u.Add(new() { Id = "ilk", Title = "Temel Harfler",
+        var units = new List<TrainingUnit>();
+        units.Add(new() { Id = "ilk", Title = "Temel Harfler",
             Subtitle = "En sık kullanılan 12 harf; ilk dersten itibaren gerçek kelimeler",
             Lessons = [
                 L("harf-1", "Elif ve Ye", LessonKind.Letters("ا","ی"), tip: "Parmaklarınızı temel sıraya koyun: sol el A S D F, sağ el J K L Ş. F ve J tuşlarındaki kabartıyı hissedin."),
@@ -25,7 +25,7 @@ public static class Curriculum {
                 L("harf-6", "Be ve Kef", LessonKind.Letters("ب","ك")),
                 L("tekrar-1", "Tekrar: 12 Harf", LessonKind.Review),
             ] });
-        u.Add(new() { Id = "yeni", Title = "Sık Harfler",
+        units.Add(new() { Id = "yeni", Title = "Sık Harfler",
             Subtitle = "12 harf daha; Shift ile yazılan ilk harfler de burada",
             Lessons = [
                 L("harf-7", "Sin ve Kaf", LessonKind.Letters("س","ق")),
@@ -36,7 +36,7 @@ public static class Curriculum {
                 L("harf-12", "Fe ve Çe", LessonKind.Letters("ف","چ")),
                 L("tekrar-2", "Tekrar: 24 Harf", LessonKind.Review),
             ] });
-        u.Add(new() { Id = "butun", Title = "Kalan Harfler",
+        units.Add(new() { Id = "butun", Title = "Kalan Harfler",
             Subtitle = "Kalın ve az kullanılan harfler, hemzeler, şedde ve noktalama",
             Lessons = [
                 L("harf-13", "Sad ve Tı", LessonKind.Letters("ص","ط")),
@@ -48,7 +48,7 @@ public static class Curriculum {
                 L("harf-19", "Şedde ve Noktalama", LessonKind.Letters("ّ","،",".",":","!","؟"), tip: "Şedde harften hemen sonra yazılır: حتّی، اوّل. Virgül klavyede , tuşundadır."),
                 L("tekrar-3", "Tekrar: Bütün Harfler", LessonKind.Review),
             ] });
-        u.Add(new() { Id = "hareke", Title = "Harekeler",
+        units.Add(new() { Id = "hareke", Title = "Harekeler",
             Subtitle = "Âyet ve hadis yazımındaki harekeler; Risale'de en sık geçen ibareler",
             Lessons = [
                 L("hareke-1", "Üstün", LessonKind.Marks("َ"), tip: "Harekeler harften sonra yazılır ve Shift katmanındadır: önce harf, sonra hareke."),
@@ -59,7 +59,7 @@ public static class Curriculum {
                 L("hareke-6", "Harekeli Kelimeler", LessonKind.ArabicWords),
                 L("hareke-7", "Âyet ve Hadis İbareleri", LessonKind.PhrasesKind),
             ] });
-        u.Add(new() { Id = "imla", Title = "İmlâ Kaideleri",
+        units.Add(new() { Id = "imla", Title = "İmlâ Kaideleri",
             Subtitle = "Şehadetname imlâ kaidelerine göre seçilmiş kelimeler",
             Lessons = [
                 L("imla-he", "Okutucu He", LessonKind.Pool("he"), tip: "İsimlerin yalın hâllerinin istisnalar hariç tamamı ile isim eklerinin sonlarına gelen \"a\" sesleri için \"he\" okutucusu kullanılır. Okutucu \"he\" kendinden sonra gelen harfle birleşmez."),
@@ -69,7 +69,7 @@ public static class Curriculum {
                 L("imla-fiil", "Fiil Ekleri", LessonKind.Pool("fiil"), tip: "یور (yor) · دی (dı, di) · مش (mış, miş) · ەجك / اجق (ecek, acak) · ملی (meli, malı) · ارق / ەرك (arak, erek) · وب (ıp, ip)."),
                 L("imla-arapca", "Arapça Asıllı Kelimeler", LessonKind.Pool("arapca"), tip: "Türkçe asıllı kelimelerde kullanılmayan harfler: ث ح ذ ض ظ ع. Arapça ve Farsça kelimelerin aslî yapısı her durumda muhâfaza edilir."),
             ] });
-        u.Add(new() { Id = "metin", Title = "Cümle ve Metin",
+        units.Add(new() { Id = "metin", Title = "Cümle ve Metin",
             Subtitle = "Risale-i Nur'dan kısa, orta, uzun cümleler ve Birinci Söz",
             Lessons = [
                 L("cumle-1", "Kısa Cümleler", LessonKind.SentencesOf(0)),
@@ -80,9 +80,9 @@ public static class Curriculum {
         // Numbers run from 1 across all units in the order shown: harf-1 is 1, tekrar-1 is 7,
         // harf-7 is 8, tekrar-3 is 22, hareke-1 is 23, imla-he is 30, cumle-1 is 36.
         int no = 0;
-        foreach (var unit in u) foreach (var l in unit.Lessons)
+        foreach (var unit in units) foreach (var l in unit.Lessons)
             l.Number = ++no;
-        return u;
+        return units;
     }
 
     /// <summary>

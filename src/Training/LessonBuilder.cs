@@ -243,10 +243,10 @@ public sealed class LessonBuilder
     {
         // Levels above the last sentence set reuse the last one; the take count likewise stops at
         // six from level two up.
-        IEnumerable<SessionPlan.Segment> s = Shuffled(data.Sentences[Math.Min(level, data.Sentences.Count - 1)].Take(160))
+        IEnumerable<SessionPlan.Segment> sentences = Shuffled(data.Sentences[Math.Min(level, data.Sentences.Count - 1)].Take(160))
             .Select(l => Adapt(l.O) is { } a ? new SessionPlan.Segment(a, l.M) : null).Where(s => s != null).Select(s => s!);
         int[] take = [8, 7, 6];
-        return new SessionPlan([new SessionPlan.Step("Cümleler", SessionPlan.Style.Passage, [.. s.Take(take[Math.Min(level, 2)])])]);
+        return new SessionPlan([new SessionPlan.Step("Cümleler", SessionPlan.Style.Passage, [.. sentences.Take(take[Math.Min(level, 2)])])]);
     }
 
     private SessionPlan Text(string id)

@@ -66,7 +66,7 @@ public sealed class TrainingData
                                                 ? m.GetString() : null))
                     .ToList(),
                 Sentences = root.GetProperty("sentences").EnumerateArray()
-                    .Select(level => level.EnumerateArray().Select(nl).ToList())
+                    .Select(level => level.EnumerateArray().Select(ParseLine).ToList())
                     .ToList(),
                 Pools = root.GetProperty("pools").EnumerateObject()
                     .ToDictionary(p => p.Name, p => p.Value.EnumerateArray().Select(e => e.GetString()!).ToList()),
@@ -74,12 +74,12 @@ public sealed class TrainingData
                     .Select(t => new Text(t.GetProperty("id").GetString()!,
                                           t.GetProperty("title").GetString()!,
                                           t.GetProperty("source").GetString()!,
-                                          t.GetProperty("paragraphs").EnumerateArray().Select(nl).ToList()))
+                                          t.GetProperty("paragraphs").EnumerateArray().Select(ParseLine).ToList()))
                     .ToList(),
                 ExamData = new Exam(
                     root.GetProperty("exam").GetProperty("title").GetString()!,
                     root.GetProperty("exam").GetProperty("source").GetString()!,
-                    root.GetProperty("exam").GetProperty("paragraphs").EnumerateArray().Select(nl).ToList()),
+                    root.GetProperty("exam").GetProperty("paragraphs").EnumerateArray().Select(ParseLine).ToList()),
             };
         }
         catch (Exception ex)
@@ -94,5 +94,5 @@ public sealed class TrainingData
     /// Shared by sentences, text paragraphs and the exam. Both "o" and "m" are required, so one
     /// malformed line fails the whole load.
     /// </summary>
-    internal static Line nl(JsonElement e) => new(e.GetProperty("o").GetString()!, e.GetProperty("m").GetString()!);
+    internal static Line ParseLine(JsonElement e) => new(e.GetProperty("o").GetString()!, e.GetProperty("m").GetString()!);
 }

@@ -35,8 +35,8 @@ public sealed class FadeHost : Grid
     public static (double, double)[] Edges(double edge, bool start = true, bool end = true) =>
         [(0, start ? 0 : 1), (start ? edge : 0, 1), (end ? 1 - edge : 1, 1), (1, end ? 0 : 1)];
     private void Setup()
-    { if (sprite is not null) return; var external = ElementCompositionPreview.GetElementVisual(source); var c = external.Compositor;
-      surface = c.CreateVisualSurface(); surface.SourceVisual = external;
+    { if (sprite is not null) return; var sourceVisual = ElementCompositionPreview.GetElementVisual(source); var c = sourceVisual.Compositor;
+      surface = c.CreateVisualSurface(); surface.SourceVisual = sourceVisual;
       // No stretch and top-left alignment keep the copy pixel-aligned with the real content
       // instead of scaled.
       var surfaceBrush = c.CreateSurfaceBrush(surface); surfaceBrush.Stretch = CompositionStretch.None; surfaceBrush.HorizontalAlignmentRatio = 0; surfaceBrush.VerticalAlignmentRatio = 0;
@@ -61,10 +61,10 @@ public sealed class FadeHost : Grid
       { var a = stops[i - 1]; var b = stops[i]; if (t <= b.Position) return b.Position - a.Position < 0.000001f ? b.Alpha : a.Alpha + (b.Alpha - a.Alpha) * (t - a.Position) / (b.Position - a.Position); }
       return stops[^1].Alpha; }
     private static IRandomAccessStream MaskImage((float Position, float Alpha)[] h, (float Position, float Alpha)[] v)
-    { const int width = 512, height = 256; using var bitmap = new Bitmap(width, height, PixelFormat.Format32bppArgb); var data = bitmap.LockBits(new(0, 0, width, height), ImageLockMode.WriteOnly, bitmap.PixelFormat); var rows = new byte[width * 4];
+    { const int width = 512, height = 256; using var bitmap = new Bitmap(width, height, PixelFormat.Format32bppArgb); var data = bitmap.LockBits(new(0, 0, width, height), ImageLockMode.WriteOnly, bitmap.PixelFormat); var row = new byte[width * 4];
       // Samples are taken at pixel centres; each pixel's alpha is the vertical alpha times the
       // horizontal one, and RGB stays zero.
-      for (int y = 0; y < height; y++) { float vertical = Sample(v, (y + 0.5f) / height); for (int x = 0; x < width; x++) rows[x * 4 + 3] = (byte)Math.Round(255 * vertical * Sample(h, (x + 0.5f) / width)); Marshal.Copy(rows, 0, data.Scan0 + y * data.Stride, rows.Length); }
+      for (int y = 0; y < height; y++) { float vertical = Sample(v, (y + 0.5f) / height); for (int x = 0; x < width; x++) row[x * 4 + 3] = (byte)Math.Round(255 * vertical * Sample(h, (x + 0.5f) / width)); Marshal.Copy(row, 0, data.Scan0 + y * data.Stride, row.Length); }
       bitmap.UnlockBits(data); var stream = new MemoryStream(); bitmap.Save(stream, ImageFormat.Png); stream.Position = 0; return stream.AsRandomAccessStream(); }
     /// <summary>
     /// The sprite and surface only exist after Setup, so sizing before Loaded does nothing.

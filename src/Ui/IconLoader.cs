@@ -26,10 +26,10 @@ public static class IconLoader
             {
                 // A negative height asks for top-down rows, so row 0 is the top of the icon, as
                 // WriteableBitmap expects.
-                var info2 = new BITMAPINFO { biSize = 40, biWidth = size, biHeight = -size, biPlanes = 1, biBitCount = 32 };
+                var bitmapInfo = new BITMAPINFO { biSize = 40, biWidth = size, biHeight = -size, biPlanes = 1, biBitCount = 32 };
                 var bits = new byte[size * size * 4];
                 var hdc = GetDC(nint.Zero);
-                var rows = GetDIBits(hdc, info.hbmColor, 0, (uint)size, bits, ref info2, 0);
+                var rows = GetDIBits(hdc, info.hbmColor, 0, (uint)size, bits, ref bitmapInfo, 0);
                 // The screen DC is released straight away, before any early return can skip it.
                 ReleaseDC(nint.Zero, hdc);
                 if (rows == 0) return null;
