@@ -262,8 +262,8 @@ internal static class Cards
             }
             : null;
 
-        var start2 = B.Button("Sınava Başla", start, primary: true);
-        start2.MinWidth = 150;
+        var startButton = B.Button("Sınava Başla", start, primary: true);
+        startButton.MinWidth = 150;
 
         return TrainingCard(B.VStack(16,
             B.Icon("doc.text", 40, Theme.Gold).Centered(),
@@ -283,7 +283,7 @@ internal static class Cards
                           (best.Passed ? " · geçti" : ""), "trophy", Theme.Secondary).Centered()
                 : null,
             note,
-            start2.Centered()));
+            startButton.Centered()));
     }
 
     public static UIElement ExamResult(TypingSession session, WritingFont family, Action onExit, Action onRetry)

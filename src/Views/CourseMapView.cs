@@ -292,7 +292,7 @@ internal sealed class CourseMapView : Grid
 
         // There are always three stars, filled while i < stars. The fixed width of 42 keeps them
         // aligned from row to row.
-        var keys = B.Width(B.HStack(1, Enumerable.Range(0, 3).Select(i =>
+        var starRow = B.Width(B.HStack(1, Enumerable.Range(0, 3).Select(i =>
             B.Icon(i < stars ? "star.fill" : "star", 10, i < stars ? Theme.Gold : new SolidColorBrush(Theme.WithAlpha(Theme.SecondaryColor, 0.3)))).ToArray()), 42);
 
         var chars = new Grid { Width = 110 };
@@ -300,7 +300,7 @@ internal sealed class CourseMapView : Grid
 
         var row = B.HStack(12, statusMark,
                            B.VStack(1, titleLine, Detail(lesson) is { } detail ? B.Ellipsis(B.Ltr(B.Text(detail, 12, color: Theme.Secondary))) : null),
-                           chars, keys, B.Spacer(8), B.Icon("chevron.right", 11, Theme.Tertiary));
+                           chars, starRow, B.Spacer(8), B.Icon("chevron.right", 11, Theme.Tertiary));
         // The large star weight lets the title column take nearly all spare width over any other
         // star column. The 340 cap leaves the same room in every row, so the fixed-width preview
         // and stars line up down the list.

@@ -74,21 +74,21 @@ internal sealed class FontAppsCard : Grid
 
     public FontAppsCard()
     {
-        var rows = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 18, HorizontalAlignment = HorizontalAlignment.Center };
+        var appIcons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 18, HorizontalAlignment = HorizontalAlignment.Center };
         // Find does registry and file lookups for each entry until six are found, and this runs
         // while the card is being built.
         var found = Apps.Select(a => (a.title, path: Find(a.exe))).Where(a => a.path != null).Take(6).ToList();
         foreach (var (title, path) in found)
         {
             var icon = new Microsoft.UI.Xaml.Controls.Image { Width = 40, Height = 40, Source = IconLoader.Load(path!, 48) };
-            rows.Children.Add(B.Width(B.VStack(4, B.Centered(icon), B.Ellipsis(B.Centered(B.Text(title, 11, null, Theme.Secondary)))), 70));
+            appIcons.Children.Add(B.Width(B.VStack(4, B.Centered(icon), B.Ellipsis(B.Centered(B.Text(title, 11, null, Theme.Secondary)))), 70));
         }
         Children.Add(B.Box(B.VStack(12,
             B.VStack(3,
                 B.Center(B.Text("Yazı tipini e-Kalem yapın", 14, B.Semibold)),
                 B.Wrap(B.Center(B.Text($"Bu uygulamalarda yazı tipi listesinden {OttomanFontFamilyInfo.Title(OttomanFontFamily.Duz)} ya da {OttomanFontFamilyInfo.Accusative(OttomanFontFamily.Arabi)} seçin.", 13, null, Theme.Secondary)))
             ),
-            found.Count > 0 ? rows : null,
+            found.Count > 0 ? appIcons : null,
             B.Wrap(B.Center(B.Text("WhatsApp ve tarayıcılardaki mesaj kutularında yazı tipi seçilemez; metin sistem fontuyla görünür.", 12, null, Theme.Tertiary)))
         ), Theme.Primary(0.05), 12, Theme.Primary(0.08), 1, new Thickness(16)));
     }

@@ -270,7 +270,7 @@ internal sealed class WordStrip : Grid
 
         // Only the system font shows the partial fill of the current unit; other fonts show it
         // empty until it is passed.
-        var combining = family == WritingFont.System;
+        var partialFill = family == WritingFont.System;
 
         foreach (var i in visible.OrderBy(i => i))
         {
@@ -279,12 +279,12 @@ internal sealed class WordStrip : Grid
             var passed = i < index;
             var errors = passed ? session.Results[i].Errors : 0;
             var filled = passed ? item.Text.Length
-                : combining && current && session.Progress.State == TypingSession.State.Typing ? session.Progress.Filled
+                : partialFill && current && session.Progress.State == TypingSession.State.Typing ? session.Progress.Filled
                 : 0;
             var fill = errors > 0 ? Theme.Orange : Theme.GoldColor;
             // With partial fill the base of the current unit is dimmer so the filled part stands
             // out.
-            var baseColor = Theme.WithAlpha(Theme.TextColor, current ? (combining ? 0.42 : 0.9) : 0.5);
+            var baseColor = Theme.WithAlpha(Theme.TextColor, current ? (partialFill ? 0.42 : 0.9) : 0.5);
 
             if (!words.TryGetValue(i, out var entry))
             {

@@ -117,11 +117,11 @@ internal sealed class PassageArea : Grid
 
     private void RenderFocus()
     {
-        bool hideMarks = family == WritingFont.System;
+        bool partialFill = family == WritingFont.System;
         // Partial filling is shown only with the system font and only while the typed text
         // follows the word; otherwise the word is drawn unfilled.
-        int filled = hideMarks && session.Progress.State == TypingSession.State.Typing ? session.Progress.Filled : 0;
-        Windows.UI.Color pending = Theme.WithAlpha(Theme.TextColor, hideMarks ? 0.42 : 0.9);
+        int filled = partialFill && session.Progress.State == TypingSession.State.Typing ? session.Progress.Filled : 0;
+        Windows.UI.Color pending = Theme.WithAlpha(Theme.TextColor, partialFill ? 0.42 : 0.9);
         Windows.UI.Color marker = session.IsOnTrack ? Theme.GoldColor : Theme.Red;
 
         // The word is rebuilt only when the typed word changes; other keystrokes just update it.
@@ -135,10 +135,10 @@ internal sealed class PassageArea : Grid
                 focusWord = new FilledWord(item.Text, WritingFontInfo.Family(family), 44 * scale, pending, marker);
                 // Segments of more than 16 words show the reading under the focus word instead,
                 // mirroring the limit used for the note line.
-                bool tokens = (session.Segment?.Text.Split(' ').Length ?? 0) > 16;
+                bool longSegment = (session.Segment?.Text.Split(' ').Length ?? 0) > 16;
                 focusHost.Children.Add(B.VStack(2,
                     B.Centered(focusWord),
-                    showsReading && item.Reading is { } reading && tokens
+                    showsReading && item.Reading is { } reading && longSegment
                         ? B.Centered(B.Text(reading, 13, color: Theme.Secondary)) : null));
             }
         }

@@ -41,7 +41,7 @@ public sealed class SettingsView : Grid, IRebuildable
         // restored once the new ScrollViewer loads.
         if (scroll != null) scrollOffset = scroll.VerticalOffset;
         Children.Clear();
-        var development = Settings.GetBool(Keys.DeveloperMode);
+        var developerMode = Settings.GetBool(Keys.DeveloperMode);
 
         var appearance = new Segmented<AppAppearance>(
             Enum.GetValues<AppAppearance>().Select(a => (a, Theme.Title(a))), Theme.Appearance);
@@ -93,7 +93,7 @@ public sealed class SettingsView : Grid, IRebuildable
 
         // Advanced
         var hasProgress = training.Lessons.Count > 0 || training.Exams.Count > 0 || training.Chars.Count > 0;
-        var developerToggle = new ToggleSwitch { IsOn = development, OnContent = "", OffContent = "", MinWidth = 0 };
+        var developerToggle = new ToggleSwitch { IsOn = developerMode, OnContent = "", OffContent = "", MinWidth = 0 };
         // A rebuild is needed so the test-updates row appears or disappears with developer mode.
         developerToggle.Toggled += (_, _) => { Settings.Set(Keys.DeveloperMode, developerToggle.IsOn); Rebuild(); };
         Microsoft.UI.Xaml.Automation.AutomationProperties.SetName(developerToggle, "Gelişmiş yazma araçları");
@@ -115,12 +115,12 @@ public sealed class SettingsView : Grid, IRebuildable
         };
         // The test-updates toggle exists only in developer mode; its stored value is kept when
         // developer mode is turned off.
-        if (development)
+        if (developerMode)
         {
-            var exposure = Settings.GetBool(Keys.TestUpdates);
-            var testToggle = new ToggleSwitch { IsOn = exposure, OnContent = "", OffContent = "", MinWidth = 0 };
+            var testUpdates = Settings.GetBool(Keys.TestUpdates);
+            var testToggle = new ToggleSwitch { IsOn = testUpdates, OnContent = "", OffContent = "", MinWidth = 0 };
             testToggle.Toggled += (_, _) => { Settings.Set(Keys.TestUpdates, testToggle.IsOn); Rebuild(); };
-            rows.Add(SettingsUi.Row("Test sürümlerini al", testToggle, exposure ? "Henüz herkese açılmamış sürümler de yüklenir." : null));
+            rows.Add(SettingsUi.Row("Test sürümlerini al", testToggle, testUpdates ? "Henüz herkese açılmamış sürümler de yüklenir." : null));
         }
         var uninstall = B.Button("Osmanlıca Klavyeyi Kaldır…", async () => await Uninstall());
         uninstall.Foreground = Theme.Brush(Theme.Red);

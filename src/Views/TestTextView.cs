@@ -84,8 +84,8 @@ sealed class WordCell : Grid
             CellState.Current or CellState.Mistyped => Theme.Text,
             _ => Theme.Primary(0.5),
         };
-        bool dark = s is CellState.Current or CellState.Mistyped;
-        reading.Foreground = dark ? Theme.Text : Theme.Secondary;
+        bool emphasized = s is CellState.Current or CellState.Mistyped;
+        reading.Foreground = emphasized ? Theme.Text : Theme.Secondary;
         var tint = s switch
         {
             CellState.Current => Theme.GoldColor,

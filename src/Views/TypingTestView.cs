@@ -195,12 +195,12 @@ public sealed class TypingTestView : Grid {
         KeyboardAcceleratorPlacementMode = KeyboardAcceleratorPlacementMode.Hidden;
         // Clearing first keeps Ctrl+R and Ctrl+K from being registered twice if Build runs again.
         KeyboardAccelerators.Clear();
-        var again = new KeyboardAccelerator { Key = VirtualKey.R, Modifiers = VirtualKeyModifiers.Control };
-        again.Invoked += (_, e) => { NewWords(); e.Handled = true; };
-        KeyboardAccelerators.Add(again);
-        var clavier = new KeyboardAccelerator { Key = VirtualKey.K, Modifiers = VirtualKeyModifiers.Control };
-        clavier.Invoked += (_, e) => { ToggleKeyboard(); e.Handled = true; };
-        KeyboardAccelerators.Add(clavier);
+        var restart = new KeyboardAccelerator { Key = VirtualKey.R, Modifiers = VirtualKeyModifiers.Control };
+        restart.Invoked += (_, e) => { NewWords(); e.Handled = true; };
+        KeyboardAccelerators.Add(restart);
+        var toggle = new KeyboardAccelerator { Key = VirtualKey.K, Modifiers = VirtualKeyModifiers.Control };
+        toggle.Invoked += (_, e) => { ToggleKeyboard(); e.Handled = true; };
+        KeyboardAccelerators.Add(toggle);
     }
 
     private void UpdateSubtitle() {

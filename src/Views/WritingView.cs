@@ -83,9 +83,9 @@ public sealed class WritingView : Grid
         Render();
 
         KeyboardAcceleratorPlacementMode = KeyboardAcceleratorPlacementMode.Hidden;
-        var clavier = new KeyboardAccelerator { Key = VirtualKey.K, Modifiers = VirtualKeyModifiers.Control };
-        clavier.Invoked += (_, e) => { ToggleKeyboard(); e.Handled = true; };
-        KeyboardAccelerators.Add(clavier);
+        var toggle = new KeyboardAccelerator { Key = VirtualKey.K, Modifiers = VirtualKeyModifiers.Control };
+        toggle.Invoked += (_, e) => { ToggleKeyboard(); e.Handled = true; };
+        KeyboardAccelerators.Add(toggle);
 
         // Narrow windows keep only the icons of the toggle buttons, as on the practice page.
         SizeChanged += (_, e) => { foreach (var b in toolButtons) ToolButtons.SetCompact(b, e.NewSize.Width < 900); };
