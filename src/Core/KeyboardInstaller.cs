@@ -6,7 +6,7 @@ namespace OsmanlicaKlavye.Core;
 /// <summary>Keyboard layouts in the machine registry + activation through the app elevated once.</summary>
 public static class KeyboardInstaller
 {
-    /// <summary>Registry value the update installer is given in the machine registry.</summary>
+    /// <summary>Registry value on a replaced layout's machine entry, naming the KLID that replaced it.</summary>
     private const string ReplacedByValue = "Osmanlica Replaced By";
 
     /// <summary>Key where the last chosen numbers and the replacement map are written.</summary>
@@ -91,7 +91,7 @@ public static class KeyboardInstaller
         }
         catch { /* an unparseable binary simply hashes verbatim */ }
         // Only the first 8 hex digits (32 bits) of the SHA-256 go into the name, e.g.
-        // "kbdota-1a2b3c4d.dll"; a different build gives a different file name and so a new
+        // "kbdotq-1a2b3c4d.dll"; a different build gives a different file name and so a new
         // registry entry.
         var digest = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(data))[..8].ToLowerInvariant();
         return Path.GetFileNameWithoutExtension(KeyboardLayoutInfo.DllName(layout)) + "-" + digest + ".dll";

@@ -29,9 +29,9 @@ public sealed class TrainingData
     /// </summary>
     public static readonly TrainingData? Shared = Load();
 
-    /// <summary>Lexicon.Has'ın kök-suffix fallback'i için ham-Osmanlıca → Türkçe açıklama.
-    /// Aynı ham'ın ayrı derslerdeki anlam(lar)ı FARKLI olabilir (ör. 'nam' → Ses vs Şöhret);
-    /// Dictionary yukarı-yazım (önce Sayilar, sonra ... Vucut) yanlış anlam seçer → İlk kazanır.</summary>
+    /// <summary>Ham Osmanlıca → Türkçe açıklama.
+    /// Aynı kelimenin anlamları FARKLI olabilir (ör. 'nam' → Ses vs Şöhret);
+    /// sonrakiler üstüne yazsa yanlış anlam seçilebilir → İlk kazanır.</summary>
     public static readonly Dictionary<string, string> Readings =
         Shared?.Words
             .GroupBy(w => w.O)

@@ -9,7 +9,7 @@ using static OsmanlicaKlavye.Ui.B;
 namespace OsmanlicaKlavye.Views;
 
 /// <summary>
-/// Choose the host keyboard, then the patch begins.
+/// Choose the layout, then the installation begins.
 /// </summary>
 internal sealed class InstallStep : Grid
 {
@@ -20,7 +20,7 @@ internal sealed class InstallStep : Grid
         this.model = model;
         Render();
 
-        // The working state may arrive from a patch thread, so repaint
+        // The working state may arrive from an installation thread, so repaint
         // on the relevant model changes.
         Loaded += (_, _) => model.Changed += OnModelChanged;
         Unloaded += (_, _) => model.Changed -= OnModelChanged;
@@ -43,8 +43,8 @@ internal sealed class InstallStep : Grid
     {
         Children.Clear();
 
-        // While a patch is running, every choice is built disabled, so the layout can't change
-        // mid-patch.
+        // While an installation is running, every choice is built disabled, so the layout can't change
+        // mid-installation.
         var choices = VStack(14,
             KeyboardLayoutInfo.All.Select(l => (UIElement)new LayoutChoice(l, model.Layout == l,
                 () => model.Layout = l, !model.IsWorking)).ToArray());

@@ -8,7 +8,7 @@ using OsmanlicaKlavye.Ui;
 namespace OsmanlicaKlavye.Views;
 
 /// <summary>
-/// One patchable host layout: its whole keyboard,
+/// One installable layout: its whole keyboard,
 /// highlighted (and checked) when chosen.
 /// </summary>
 internal sealed class LayoutChoice : Grid
